@@ -542,7 +542,7 @@ namespace PrideVio.Handlers
                 Title: $"{emoji.e}  {emoji.name}",
                 Subtitle: $"Enter로 클립보드에 복사",
                 Data: emoji.e,
-                SymbolGlyph: "\uE76E")).ToList();
+                IconGlyph: "\uE76E")).ToList();
 
             // The "no results" row is added only when a real query matched nothing. The
             // empty-query path always yields 30 items, so the first condition alone would be
@@ -555,7 +555,7 @@ namespace PrideVio.Handlers
                 items.Add(new LauncherItem(
                     Title: "검색 결과 없음",
                     Subtitle: $"'{query}'에 해당하는 이모지가 없습니다",
-                    SymbolGlyph: "\uE946"));
+                    IconGlyph: "\uE946"));
             }
 
             // All work here is synchronous over an in-memory array, so the result is wrapped in a

@@ -77,14 +77,14 @@ public class EncodeHandler : IActionHandler
 
                 _ => new[] { new LauncherItem($"알 수 없는 타입: {type}",
                     "base64, url, hex, md5, sha1, sha256, sha512, html 중 선택",
-                    Glyph: "\uE7BA") }
+                    IconGlyph: "\uE7BA") }
             };
         }
         catch (System.Exception ex)
         {
             // Any exception from an encoder comes back as a single error row instead of failing
             // the query.
-            return new[] { new LauncherItem("변환 오류", ex.Message, Glyph: "\uEA39") };
+            return new[] { new LauncherItem("변환 오류", ex.Message, IconGlyph: "\uEA39") };
         }
     }
 
@@ -92,7 +92,7 @@ public class EncodeHandler : IActionHandler
     {
         var spIdx = rest.IndexOf(' ');
         if (spIdx < 0) return new[] { new LauncherItem("사용법: encode decode <타입> <값>",
-            "타입: base64, url, hex, html", Glyph: "\uE946") };
+            "타입: base64, url, hex, html", IconGlyph: "\uE946") };
 
         var type = rest[..spIdx].Trim().ToLowerInvariant();
         var text = rest[(spIdx + 1)..];
@@ -108,12 +108,12 @@ public class EncodeHandler : IActionHandler
                     Encoding.UTF8.GetString(Convert.FromHexString(text))),
                 "html" => SingleResult("HTML 엔티티 디코딩", System.Net.WebUtility.HtmlDecode(text)),
                 _ => new[] { new LauncherItem($"디코딩 불가 타입: {type}",
-                    "디코딩 지원: base64, url, hex, html", Glyph: "\uE7BA") }
+                    "디코딩 지원: base64, url, hex, html", IconGlyph: "\uE7BA") }
             };
         }
         catch (System.Exception ex)
         {
-            return new[] { new LauncherItem("디코딩 오류", ex.Message, Glyph: "\uEA39") };
+            return new[] { new LauncherItem("디코딩 오류", ex.Message, IconGlyph: "\uEA39") };
         }
     }
 
@@ -131,19 +131,19 @@ public class EncodeHandler : IActionHandler
         return new[]
         {
             new LauncherItem(title, display + "  ·  Enter로 복사",
-                Data: result, Glyph: "\uE8CB")
+                Data: result, IconGlyph: "\uE8CB")
         };
     }
 
     private static IEnumerable<LauncherItem> HelpItems() => new[]
     {
-        new LauncherItem("encode base64 <텍스트>", "Base64 인코딩/디코딩", Glyph: "\uE8CB"),
-        new LauncherItem("encode url <텍스트>", "URL 퍼센트 인코딩/디코딩", Glyph: "\uE8CB"),
-        new LauncherItem("encode hex <텍스트>", "16진수 인코딩/디코딩", Glyph: "\uE8CB"),
-        new LauncherItem("encode md5 <텍스트>", "MD5 해시 (단방향)", Glyph: "\uE8CB"),
-        new LauncherItem("encode sha256 <텍스트>", "SHA-256 해시 (단방향)", Glyph: "\uE8CB"),
-        new LauncherItem("encode html <텍스트>", "HTML 엔티티 인코딩/디코딩", Glyph: "\uE8CB"),
-        new LauncherItem("encode decode base64 <값>", "Base64 디코딩 예시", Glyph: "\uE8CB"),
+        new LauncherItem("encode base64 <텍스트>", "Base64 인코딩/디코딩", IconGlyph: "\uE8CB"),
+        new LauncherItem("encode url <텍스트>", "URL 퍼센트 인코딩/디코딩", IconGlyph: "\uE8CB"),
+        new LauncherItem("encode hex <텍스트>", "16진수 인코딩/디코딩", IconGlyph: "\uE8CB"),
+        new LauncherItem("encode md5 <텍스트>", "MD5 해시 (단방향)", IconGlyph: "\uE8CB"),
+        new LauncherItem("encode sha256 <텍스트>", "SHA-256 해시 (단방향)", IconGlyph: "\uE8CB"),
+        new LauncherItem("encode html <텍스트>", "HTML 엔티티 인코딩/디코딩", IconGlyph: "\uE8CB"),
+        new LauncherItem("encode decode base64 <값>", "Base64 디코딩 예시", IconGlyph: "\uE8CB"),
     };
 
     private static string MD5Hash(string input)

@@ -88,14 +88,14 @@ public class EnvHandler : IActionHandler
                 display = $"{paths[0]}  (외 {paths.Length - 1}개)";
             }
             return new LauncherItem(v.Key, display + "  ·  Enter로 값 복사",
-                Data: v.Value, Glyph: "\uE8D7");
+                Data: v.Value, IconGlyph: "\uE8D7");
         }).ToList();
 
         // This is only reached with a non-empty query, because an empty query lists whatever
         // variables exist.
         if (!items.Any())
             items.Add(new LauncherItem($"'{q}' — 환경변수 없음",
-                "해당 이름의 환경변수를 찾을 수 없습니다", Glyph: "\uE7BA"));
+                "해당 이름의 환경변수를 찾을 수 없습니다", IconGlyph: "\uE7BA"));
 
         return Task.FromResult<IEnumerable<LauncherItem>>(items);
     }

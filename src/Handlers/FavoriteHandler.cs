@@ -52,12 +52,12 @@ public class FavoriteHandler : IActionHandler
                 {
                     new LauncherItem($"즐겨찾기 추가: {addName}",
                         $"경로: {addPath}  ·  Enter로 추가",
-                        Data: ("__ADD__", addName, addPath), Glyph: "\uE74E")
+                        Data: ("__ADD__", addName, addPath), IconGlyph: "\uE74E")
                 });
             }
             return Task.FromResult<IEnumerable<LauncherItem>>(new[]
                 { new LauncherItem("사용법: fav add [이름] [경로]",
-                    "예: fav add 보고서 C:\\work\\report.xlsx", Glyph: "\uE946") });
+                    "예: fav add 보고서 C:\\work\\report.xlsx", IconGlyph: "\uE946") });
         }
 
         if (q.StartsWith("del ", System.StringComparison.OrdinalIgnoreCase))
@@ -71,12 +71,12 @@ public class FavoriteHandler : IActionHandler
                 {
                     new LauncherItem($"즐겨찾기 삭제: {entry.Name}",
                         $"경로: {entry.Path}  ·  Enter로 삭제",
-                        Data: ("__DEL__", entry.Name), Glyph: "\uE74D")
+                        Data: ("__DEL__", entry.Name), IconGlyph: "\uE74D")
                 });
 
             return Task.FromResult<IEnumerable<LauncherItem>>(new[]
                 { new LauncherItem($"'{delName}'에 해당하는 즐겨찾기 없음",
-                    "fav으로 전체 목록 확인", Glyph: "\uE7BA") });
+                    "fav으로 전체 목록 확인", IconGlyph: "\uE7BA") });
         }
 
         // 전체 목록 or 검색
@@ -90,7 +90,7 @@ public class FavoriteHandler : IActionHandler
             {
                 new LauncherItem(
                     _cache.Count == 0 ? "즐겨찾기가 없습니다" : $"'{q}'에 해당하는 즐겨찾기 없음",
-                    "fav add [이름] [경로]로 추가하세요", Glyph: "\uE946")
+                    "fav add [이름] [경로]로 추가하세요", IconGlyph: "\uE946")
             });
 
         return Task.FromResult<IEnumerable<LauncherItem>>(filtered.Select(b =>
@@ -101,7 +101,7 @@ public class FavoriteHandler : IActionHandler
             bool isFile = File.Exists(b.Path);
             var glyph = isDir ? "\uE8B7" : isFile ? "\uE8A5" : "\uE7BA";
             var desc = isDir ? "폴더 열기" : isFile ? "파일 열기" : "경로를 찾을 수 없음";
-            return new LauncherItem(b.Name, $"{b.Path}  ·  {desc}", Data: b.Path, Glyph: glyph);
+            return new LauncherItem(b.Name, $"{b.Path}  ·  {desc}", Data: b.Path, IconGlyph: glyph);
         }).ToList());
     }
 

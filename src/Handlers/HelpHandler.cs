@@ -146,10 +146,10 @@ public class HelpHandler : IActionHandler
                      || e.Title.Contains(q, StringComparison.OrdinalIgnoreCase)
                      || e.Description.Contains(q, StringComparison.OrdinalIgnoreCase))
             .Select(e => new LauncherItem(
-                title: FormatTitle(e),
-                subtitle: FormatSubtitle(e),
-                data: e.Example,
-                symbol: e.Symbol))
+                Title: FormatTitle(e),
+                Subtitle: FormatSubtitle(e),
+                Data: e.Example,
+                IconGlyph: e.Symbol))
             .ToList();
 
         // Returning an empty list would show nothing at all, so a single hint item with no Data is
@@ -157,7 +157,7 @@ public class HelpHandler : IActionHandler
         // examples.
         if (results.Count == 0)
             results.Add(new LauncherItem($"'{q}'에 해당하는 명령어가 없습니다",
-                                         "help만 입력하면 전체 기능 창을 열 수 있어요", symbol: "\uE946"));
+                                         "help만 입력하면 전체 기능 창을 열 수 있어요", IconGlyph: "\uE946"));
 
         return Task.FromResult<IEnumerable<LauncherItem>>(results);
     }

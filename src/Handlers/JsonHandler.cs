@@ -44,7 +44,7 @@ public class JsonHandler : IActionHandler
                 return Task.FromResult<IEnumerable<LauncherItem>>([
                     new("클립보드가 비어 있습니다",
                         "클립보드에 JSON 텍스트를 복사한 뒤 실행하세요",
-                        symbol: "\uE77F"),
+                        IconGlyph: "\uE77F"),
                 ]);
             }
 
@@ -89,13 +89,13 @@ public class JsonHandler : IActionHandler
             return [
                 new("✅ 유효한 JSON — " + rootType,
                     preview + "  ·  Enter로 " + label + " 결과 클립보드 복사",
-                    data: result, symbol: "\uE930"),
+                    Data: result, IconGlyph: "\uE930"),
                 new("포맷 (Pretty Print) 복사",
                     $"{pretty.Length}자  ·  들여쓰기 2스페이스",
-                    data: pretty, symbol: "\uE8A4"),
+                    Data: pretty, IconGlyph: "\uE8A4"),
                 new("미니파이 (Minify) 복사",
                     $"{compact.Length}자  ·  공백 제거",
-                    data: compact, symbol: "\uE8C6"),
+                    Data: compact, IconGlyph: "\uE8C6"),
             ];
         }
         catch (JsonException ex)
@@ -103,7 +103,7 @@ public class JsonHandler : IActionHandler
             // The error message is shortened with the same 97-plus-ellipsis rule as the preview.
             var msg = ex.Message.Length > 100 ? ex.Message[..97] + "…" : ex.Message;
             return [
-                new("❌ JSON 오류", msg, symbol: "\uEA39"),
+                new("❌ JSON 오류", msg, IconGlyph: "\uEA39"),
             ];
         }
     }

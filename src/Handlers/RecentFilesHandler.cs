@@ -38,13 +38,13 @@ public class RecentFilesHandler : IActionHandler
             f.Name,
             $"{f.LastAccessed:yyyy-MM-dd HH:mm}  ·  Enter로 열기",
             Data: f.Path,
-            Symbol: GetSymbol(f.Name))).ToList();
+            IconGlyph: GetSymbol(f.Name))).ToList();
 
         if (!items.Any())
             items.Add(new LauncherItem(
                 string.IsNullOrWhiteSpace(q) ? "최근 파일 없음" : "검색 결과 없음",
                 string.IsNullOrWhiteSpace(q) ? "Windows Recent 폴더가 비어 있습니다" : $"'{q}' 파일을 최근 목록에서 찾을 수 없습니다",
-                Symbol: "\uE946"));
+                IconGlyph: "\uE946"));
 
         return Task.FromResult<IEnumerable<LauncherItem>>(items);
     }

@@ -22,11 +22,11 @@ public class RenameHandler : IActionHandler
             return Task.FromResult<IEnumerable<LauncherItem>>(new[]
             {
                 new LauncherItem("파일 일괄 이름변경", "rename [폴더\\패턴] [새이름 템플릿]",
-                    Symbol: "\uE8AC"),
+                    IconGlyph: "\uE8AC"),
                 new LauncherItem("사용 예시", "rename C:\\work\\*.xlsx 보고서_{n}  →  보고서_1.xlsx, 보고서_2.xlsx ...",
-                    Symbol: "\uE946"),
+                    IconGlyph: "\uE946"),
                 new LauncherItem("변수: {n} 순번, {date} 날짜, {orig} 원본명", "rename D:\\photos\\*.jpg {date}_{n}  →  2026-03-27_1.jpg ...",
-                    Symbol: "\uE946")
+                    IconGlyph: "\uE946")
             });
         }
 
@@ -43,14 +43,14 @@ public class RenameHandler : IActionHandler
         // A bare pattern such as "*.txt" has no directory part and is rejected here rather than
         // matched against the working directory.
         if (string.IsNullOrWhiteSpace(dir) || !Directory.Exists(dir))
-            return Task.FromResult<IEnumerable<LauncherItem>>(new[] { new LauncherItem("폴더를 찾을 수 없습니다", $"경로: {dir ?? "(비어 있음)"}", Symbol: "\uE7BA") });
+            return Task.FromResult<IEnumerable<LauncherItem>>(new[] { new LauncherItem("폴더를 찾을 수 없습니다", $"경로: {dir ?? "(비어 있음)"}", IconGlyph: "\uE7BA") });
 
         string[] files;
         try { files = Directory.GetFiles(dir, filePart); }
         catch { files = Array.Empty<string>(); }
 
         if (files.Length == 0)
-            return Task.FromResult<IEnumerable<LauncherItem>>(new[] { new LauncherItem("일치하는 파일이 없습니다", $"패턴: {filePart}  ·  폴더: {dir}", Symbol: "\uE7BA") });
+            return Task.FromResult<IEnumerable<LauncherItem>>(new[] { new LauncherItem("일치하는 파일이 없습니다", $"패턴: {filePart}  ·  폴더: {dir}", IconGlyph: "\uE7BA") });
 
         // Ordinal sort fixes the numbering order, so {n} follows file names, e.g. "a.xlsx" gets 1
         // and "b.xlsx" gets 2.
@@ -62,9 +62,9 @@ public class RenameHandler : IActionHandler
             var list = files.Take(10).Select((f, i) => new LauncherItem(
                 Path.GetFileName(f),
                 dir,
-                Symbol: "\uE8A5"
+                IconGlyph: "\uE8A5"
             )).ToList();
-            list.Insert(0, new LauncherItem($"총 {files.Length}개 파일 발견", "뒤에 새 이름 템플릿을 추가하세요 (예: 보고서_{n})", Symbol: "\uE946"));
+            list.Insert(0, new LauncherItem($"총 {files.Length}개 파일 발견", "뒤에 새 이름 템플릿을 추가하세요 (예: 보고서_{n})", IconGlyph: "\uE946"));
             return Task.FromResult<IEnumerable<LauncherItem>>(list);
         }
 
@@ -92,14 +92,14 @@ public class RenameHandler : IActionHandler
         {
             new($"총 {files.Length}개 파일 이름변경 실행", $"Enter로 실행  ·  {preview[0].Old} → {preview[0].New} ...",
                 Data: (dir, files, preview.Select(p => p.New).ToArray()),
-                Symbol: "\uE8AC")
+                IconGlyph: "\uE8AC")
         };
 
         foreach (var (old, newName) in preview.Take(8))
-            items.Add(new LauncherItem($"{old}  →  {newName}", $"미리보기", Symbol: "\uE8A5"));
+            items.Add(new LauncherItem($"{old}  →  {newName}", $"미리보기", IconGlyph: "\uE8A5"));
 
         if (files.Length > 8)
-            items.Add(new LauncherItem($"... 외 {files.Length - 8}개", "", Symbol: "\uE946"));
+            items.Add(new LauncherItem($"... 외 {files.Length - 8}개", "", IconGlyph: "\uE946"));
 
         return Task.FromResult<IEnumerable<LauncherItem>>(items);
     }

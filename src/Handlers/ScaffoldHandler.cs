@@ -54,9 +54,9 @@ public class ScaffoldHandler : IActionHandler
                 $"[{t.Name}]  {t.Description}",
                 $"{t.Paths.Length}개 폴더/파일  ·  Enter → 대상 경로 입력 후 생성",
                 Data: t,
-                Symbol: "\uE8B7")).ToList();
+                IconGlyph: "\uE8B7")).ToList();
             items.Insert(0, new LauncherItem("프로젝트 스캐폴딩", $"총 {all.Count}개 템플릿  ·  이름을 입력해 필터링",
-                Symbol: "\uE946"));
+                IconGlyph: "\uE946"));
             return Task.FromResult<IEnumerable<LauncherItem>>(items);
         }
 
@@ -79,7 +79,7 @@ public class ScaffoldHandler : IActionHandler
                         new LauncherItem($"[{matched.Name}] → {pathPart}",
                             $"{matched.Paths.Length}개 폴더/파일 생성  ·  Enter로 실행",
                             Data: (pathPart, matched),
-                            Symbol: "\uE74E")
+                            IconGlyph: "\uE74E")
                     });
                 }
             }
@@ -97,12 +97,12 @@ public class ScaffoldHandler : IActionHandler
                     $"[{t.Name}]  {t.Description}",
                     $"{paths}  ·  사용법: scaffold [대상경로] {t.Name}",
                     Data: t,
-                    Symbol: "\uE8B7");
+                    IconGlyph: "\uE8B7");
             }).ToList();
 
         if (!filtered.Any())
             filtered.Add(new LauncherItem($"'{q}'에 해당하는 템플릿 없음", "scaffold 으로 전체 목록 확인",
-                Symbol: "\uE7BA"));
+                IconGlyph: "\uE7BA"));
 
         return Task.FromResult<IEnumerable<LauncherItem>>(filtered);
     }

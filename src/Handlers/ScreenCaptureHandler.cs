@@ -49,18 +49,18 @@ public class ScreenCaptureHandler : IActionHandler
             : _options.Where(o => o.Mode.StartsWith(q) || o.Title.Contains(q));
 
         var results = filtered.Select(o => new LauncherItem(
-            title: o.Title,
-            description: $"{o.Desc}  ·  {saveHint}",
-            data: o.Mode,
-            icon: "\uE722")).ToList();
+            Title: o.Title,
+            Subtitle: $"{o.Desc}  ·  {saveHint}",
+            Data: o.Mode,
+            IconGlyph: "\uE722")).ToList();
 
         // When nothing matches, a single placeholder without data is shown, and running it does
         // nothing.
         if (!results.Any())
             results.Add(new LauncherItem(
-                title: "알 수 없는 캡처 모드: " + q,
-                description: "screen / window / scroll / region",
-                icon: "\uE7BA"));
+                Title: "알 수 없는 캡처 모드: " + q,
+                Subtitle: "screen / window / scroll / region",
+                IconGlyph: "\uE7BA"));
 
         return Task.FromResult<IEnumerable<LauncherItem>>(results);
     }

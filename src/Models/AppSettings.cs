@@ -224,3 +224,120 @@ public class DailyUsageStats
     [JsonPropertyName("commandUsage")]
     public Dictionary<string, int> CommandUsage { get; set; } = new();
 }
+
+/// <summary>별칭 (@url, ~폴더, >배치, 앱)</summary>
+public class AliasEntry
+{
+    [JsonPropertyName("key")]
+    public string Key { get; set; } = "";
+
+    /// <summary>"app", "url", "folder" 또는 "batch"</summary>
+    [JsonPropertyName("type")]
+    public string Type { get; set; } = "";
+
+    [JsonPropertyName("target")]
+    public string Target { get; set; } = "";
+
+    [JsonPropertyName("description")]
+    public string? Description { get; set; }
+
+    [JsonPropertyName("showWindow")]
+    public bool ShowWindow { get; set; }
+}
+
+/// <summary>클립보드 변환기 ($)</summary>
+public class ClipboardTransformer
+{
+    [JsonPropertyName("key")]
+    public string Key { get; set; } = "";
+
+    /// <summary>"builtin", "regex" 또는 "script"</summary>
+    [JsonPropertyName("type")]
+    public string Type { get; set; } = "";
+
+    [JsonPropertyName("description")]
+    public string? Description { get; set; }
+
+    [JsonPropertyName("pattern")]
+    public string? Pattern { get; set; }
+
+    [JsonPropertyName("replace")]
+    public string? Replace { get; set; }
+
+    [JsonPropertyName("command")]
+    public string? Command { get; set; }
+
+    /// <summary>밀리초</summary>
+    [JsonPropertyName("timeout")]
+    public int Timeout { get; set; }
+}
+
+/// <summary>클립보드 히스토리 설정</summary>
+public class ClipboardHistorySettings
+{
+    [JsonPropertyName("enabled")]
+    public bool Enabled { get; set; } = true;
+
+    [JsonPropertyName("maxItems")]
+    public int MaxItems { get; set; } = 50;
+
+    [JsonPropertyName("excludePatterns")]
+    public List<string> ExcludePatterns { get; set; } = new();
+}
+
+/// <summary>스니펫. Key는 앞의 ';' 없이 저장됩니다.</summary>
+public class SnippetEntry
+{
+    [JsonPropertyName("key")]
+    public string Key { get; set; } = "";
+
+    [JsonPropertyName("name")]
+    public string Name { get; set; } = "";
+
+    [JsonPropertyName("content")]
+    public string Content { get; set; } = "";
+}
+
+/// <summary>플러그인 어셈블리</summary>
+public class PluginEntry
+{
+    [JsonPropertyName("path")]
+    public string Path { get; set; } = "";
+
+    [JsonPropertyName("enabled")]
+    public bool Enabled { get; set; } = true;
+}
+
+/// <summary>API 어댑터 (설정 파일에만 보존)</summary>
+public class ApiAdapter
+{
+}
+
+/// <summary>워크스페이스에 저장된 창 하나</summary>
+public class WindowSnapshot
+{
+    [JsonPropertyName("processName")]
+    public string ProcessName { get; set; } = "";
+
+    [JsonPropertyName("title")]
+    public string Title { get; set; } = "";
+
+    [JsonPropertyName("left")]
+    public int Left { get; set; }
+
+    [JsonPropertyName("top")]
+    public int Top { get; set; }
+
+    [JsonPropertyName("width")]
+    public int Width { get; set; }
+
+    [JsonPropertyName("height")]
+    public int Height { get; set; }
+
+    [JsonPropertyName("isMaximized")]
+    public bool IsMaximized { get; set; }
+}
+
+public enum IndexEntryType { App, File, Folder, Alias }
+
+public enum FileAction { CopyPath, OpenFolder, RunAsAdmin, OpenTerminal }

@@ -1,0 +1,13 @@
+using PrideVio.SDK;
+
+namespace PrideVio.Handlers;
+
+public class SnapHandler : IActionHandler
+{
+    public string? Prefix => throw new NotImplementedException();
+    public PluginMetadata Metadata => throw new NotImplementedException();
+
+    public Task<IEnumerable<LauncherItem>> GetItemsAsync(string query, CancellationToken ct) => throw new NotImplementedException();
+
+    public Task ExecuteAsync(LauncherItem item, CancellationToken ct) => throw new NotImplementedException();
+}

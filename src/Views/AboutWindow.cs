@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace PrideVio.Views;
+
+public class AboutWindow : Window
+{
+    public AboutWindow() => throw new NotImplementedException();
+}

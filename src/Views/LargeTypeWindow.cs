@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace PrideVio.Views;
+
+public class LargeTypeWindow : Window
+{
+    public LargeTypeWindow(string text) => throw new NotImplementedException();
+}

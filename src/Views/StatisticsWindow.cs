@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace PrideVio.Views;
+
+public class StatisticsWindow : Window
+{
+    public StatisticsWindow() => throw new NotImplementedException();
+}
