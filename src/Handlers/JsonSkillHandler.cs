@@ -4,7 +4,7 @@ namespace PrideVio.Handlers;
 
 public class JsonSkillHandler : IActionHandler
 {
-    public JsonSkillHandler(JsonSkillDefinition definition) => throw new NotImplementedException();
+    public JsonSkillHandler(JsonSkillDefinition definition) { }
 
     public string? Prefix => throw new NotImplementedException();
     public PluginMetadata Metadata => throw new NotImplementedException();

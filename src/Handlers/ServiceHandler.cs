@@ -5,7 +5,7 @@ namespace PrideVio.Handlers;
 
 public class ServiceHandler : IActionHandler
 {
-    public ServiceHandler(ClipboardHistoryService clipboardHistory) => throw new NotImplementedException();
+    public ServiceHandler(ClipboardHistoryService clipboardHistory) { }
 
     public string? Prefix => throw new NotImplementedException();
     public PluginMetadata Metadata => throw new NotImplementedException();

@@ -5,7 +5,7 @@ namespace PrideVio.Handlers;
 
 public class SnippetHandler : IActionHandler
 {
-    public SnippetHandler(SettingsService settings) => throw new NotImplementedException();
+    public SnippetHandler(SettingsService settings) { }
 
     public string? Prefix => throw new NotImplementedException();
     public PluginMetadata Metadata => throw new NotImplementedException();

@@ -5,7 +5,7 @@ namespace PrideVio.Handlers;
 
 public class SystemCommandHandler : IActionHandler
 {
-    public SystemCommandHandler(SettingsService settings) => throw new NotImplementedException();
+    public SystemCommandHandler(SettingsService settings) { }
 
     public string? Prefix => throw new NotImplementedException();
     public PluginMetadata Metadata => throw new NotImplementedException();
