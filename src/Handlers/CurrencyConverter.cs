@@ -111,7 +111,8 @@ internal static class CurrencyConverter
         if (_cache.TryGetValue(baseCurrency, out var cached) && DateTime.Now - cached.At < CacheTtl)
             return cached.Rates;
 
-        var url = $"https://open.er-api.com/v6/latest/{baseCurrency}";
+        // PRIDEVIO_RATES_URL, a template with {0} for the base code, points this at another server.
+        var url = string.Format(Environment.GetEnvironmentVariable("PRIDEVIO_RATES_URL") ?? "https://open.er-api.com/v6/latest/{0}", baseCurrency);
         using var doc = JsonDocument.Parse(await _http.GetStringAsync(url, ct));
         var root = doc.RootElement;
 
