@@ -1,8 +1,0 @@
-using System.Windows;
-
-namespace PrideVio.Views;
-
-public class AboutWindow : Window
-{
-    public AboutWindow() => throw new NotImplementedException();
-}

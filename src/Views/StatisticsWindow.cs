@@ -1,8 +1,0 @@
-using System.Windows;
-
-namespace PrideVio.Views;
-
-public class StatisticsWindow : Window
-{
-    public StatisticsWindow() => throw new NotImplementedException();
-}
