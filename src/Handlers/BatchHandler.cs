@@ -18,6 +18,7 @@ public class BatchHandler : IActionHandler
     {
         // query가 있으면 PowerShell 직접 실행 항목도 추가
         var items = new List<LauncherItem>();
+        query = query.Trim();
 
         var existing = _settings.Settings.Aliases
             .Where(a => a.Type == "batch" && (string.IsNullOrEmpty(query) || a.Key.Contains(query, StringComparison.OrdinalIgnoreCase)))

@@ -319,6 +319,7 @@ namespace PrideVio.Views
 
         private void ShowNotification(string message)
         {
+            Services.NotificationService.Notify("PrideVio", message);
         }
     }
 }

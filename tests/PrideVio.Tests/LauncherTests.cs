@@ -1,0 +1,187 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using PrideVio.Handlers;
+using PrideVio.Models;
+using PrideVio.SDK;
+using PrideVio.Services;
+using Xunit;
+
+namespace PrideVio.Tests;
+
+public class LauncherTests
+{
+    /// <summary>A launcher whose index is built from a temporary folder holding these files.</summary>
+    internal static async Task<TestLauncher> IndexedAsync(string[] files, Action<AppSettings>? configure = null)
+    {
+        var dir = Path.Combine(TestEnvironment.Root, "index-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        foreach (var f in files) File.WriteAllText(Path.Combine(dir, f), "");
+        var launcher = new TestLauncher(s => { s.IndexPaths = [dir]; configure?.Invoke(s); });
+        await launcher.Index.BuildAsync();
+        return launcher;
+    }
+
+    private static string Dir(params string[] parts)
+    {
+        var dir = Path.Combine([TestEnvironment.Root, .. parts]);
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    [Fact]
+    public async Task AppsAndFilesAreFoundByNameAndKoreanInitials()
+    {
+        var l = await IndexedAsync(["Calculator.exe", "보고서.lnk", "설정.exe", "MyCalc.lnk"]);
+
+        var apps = await l.QueryAsync("calc");
+        Assert.Equal(["Calculator", "MyCalc"], apps.Select(i => i.Title));
+        Assert.Equal(IndexEntryType.App, Assert.IsType<IndexEntry>(apps[0].Data).Type);
+        Assert.Equal("\uECAA", apps[0].IconGlyph);
+
+        var file = Assert.Single(await l.QueryAsync("ㅂㄱㅅ"));
+        Assert.Equal(IndexEntryType.File, Assert.IsType<IndexEntry>(file.Data).Type);
+        Assert.Equal("설정", (await l.QueryAsync("ㅅㅈ"))[0].Title);
+    }
+
+    [Fact]
+    public async Task PrefixJobsAnswerThroughTheResolver()
+    {
+        var l = new TestLauncher(s =>
+        {
+            s.Aliases.Add(new AliasEntry { Key = "@docs", Type = "url", Target = "https://example.com/docs" });
+            s.Aliases.Add(new AliasEntry { Key = "~work", Type = "folder", Target = "/tmp/work" });
+            s.Aliases.Add(new AliasEntry { Key = ">echo-saved", Type = "batch", Target = "echo saved" });
+        });
+        async Task<LauncherItem> First(string input) => (await l.QueryAsync(input))[0];
+
+        Assert.Equal("7", (await First("= 1+2*3")).Data);
+        Assert.Equal("62.1371 miles", (await First("= 100 km in miles")).Title);
+        Assert.Equal("계산할 수 없습니다", (await First("= 1/(")).Title);
+
+        Assert.Equal("https://www.google.com/search?q=python", (await First("?g python")).Data);
+        Assert.Equal("https://example.com/docs", Assert.IsType<AliasEntry>((await First("@doc")).Data).Target);
+        Assert.Equal("/tmp/work", (await First("~work")).Subtitle);
+        Assert.Equal(["실행: echo", ">echo-saved"], (await l.QueryAsync("> echo")).Select(i => i.Title));
+
+        Assert.StartsWith("2030-01-01 (화요일)", (await First("date 2030-01-01")).Title);
+        Assert.Equal("SGVsbG8=", (await First("encode base64 Hello")).Data);
+        Assert.Equal(["#FF5500", "rgb(255, 85, 0)"], (await l.QueryAsync("color #ff5500")).Take(2).Select(i => i.Data));
+        Assert.Equal("😀", (await First("emoji smile")).Data);
+        Assert.Equal("__HELP_OVERVIEW__", (await First("help")).Data);
+        Assert.Contains(await l.QueryAsync("help 계산"), i => i.Title.Contains("계산기"));
+        Assert.Equal(("__ADD__", "보고서", "/tmp/r.xlsx"), (await First("fav add 보고서 /tmp/r.xlsx")).Data);
+        Assert.Contains(await l.QueryAsync("scaffold"), i => i.Title.StartsWith("[webapi]"));
+        Assert.Equal("클립보드 히스토리가 없습니다", Assert.Single(await l.QueryAsync("#")).Title);
+
+        Assert.Equal(["screen", "window", "scroll", "region"], (await l.QueryAsync("cap")).Select(i => i.Data));
+        Assert.Equal("region", Assert.Single(await l.QueryAsync("cap reg")).Data);
+        Assert.Equal("__PICK__", Assert.Single(await l.QueryAsync("pick")).Data);
+    }
+
+    [Fact]
+    public async Task EnvNotesRecentAndBookmarksReadTheirSources()
+    {
+        var l = new TestLauncher();
+        Environment.SetEnvironmentVariable("PRIDEVIO_TEST_VAR", "xyz");
+        try { Assert.Equal("xyz", (await l.QueryAsync("env PRIDEVIO_TEST"))[0].Data); }
+        finally { Environment.SetEnvironmentVariable("PRIDEVIO_TEST_VAR", null); }
+
+        File.WriteAllText(Path.Combine(TestEnvironment.AppData, "notes.txt"), "[2026-01-02 03:04:05] 회의 메모\n");
+        var notes = await l.QueryAsync("note");
+        Assert.Equal(["회의 메모", "전체 메모 삭제"], notes.Select(i => i.Title));
+
+        var recent = Dir("config", "Microsoft", "Windows", "Recent");
+        File.WriteAllText(Path.Combine(recent, "report.xlsx.lnk"), "");
+        Assert.Equal("report.xlsx", Assert.Single(await l.QueryAsync("recent report")).Title);
+
+        File.WriteAllText(Path.Combine(Dir("data", "Google", "Chrome", "User Data", "Default"), "Bookmarks"),
+            """{"roots":{"bookmark_bar":{"type":"folder","children":[{"type":"url","name":"PrideVio Docs","url":"https://example.com/pv"}]}}}""");
+        Assert.Equal("https://example.com/pv", Assert.Single(await l.QueryAsync("pridevio do")).Data);
+    }
+
+    [Fact]
+    public async Task RenamePreviewsThenRenamesTheFiles()
+    {
+        var l = new TestLauncher();
+        var dir = Dir("rename-" + Guid.NewGuid().ToString("N"));
+        File.WriteAllText(Path.Combine(dir, "a.txt"), "");
+        File.WriteAllText(Path.Combine(dir, "b.txt"), "");
+
+        var items = await l.QueryAsync($"rename {dir}/*.txt r_{{n}}");
+        Assert.Equal("총 2개 파일 이름변경 실행", items[0].Title);
+        Assert.Equal(["a.txt  →  r_1.txt", "b.txt  →  r_2.txt"], items.Skip(1).Select(i => i.Title));
+
+        await l.Resolver.ExecuteAsync(items[0], CancellationToken.None);
+        Assert.Equal(["r_1.txt", "r_2.txt"], Directory.GetFiles(dir).Select(Path.GetFileName).Order());
+    }
+
+    [Fact]
+    public async Task KillAndPortListOnlyWhatIsRunning()
+    {
+        var l = new TestLauncher();
+        var self = Process.GetCurrentProcess();
+        var kill = await l.QueryAsync("kill " + self.ProcessName);
+        Assert.Contains(kill, i => i.Subtitle.Contains(self.Id.ToString()));
+
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        using var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, port);
+        Assert.Contains(await l.QueryAsync($"port {port}"), i => i.Title.StartsWith($":{port}"));
+    }
+
+    [Fact]
+    public async Task ClipboardTransformsAreListedAndTransform()
+    {
+        var l = new TestLauncher();
+        Assert.Equal(12, (await l.QueryAsync("$")).Count);
+        Assert.Equal("$upper", Assert.Single(await l.QueryAsync("$upp")).Title);
+        Assert.Equal("ABC", ClipboardHandler.ExecuteBuiltin("$upper", "abc"));
+        Assert.Equal("YQ==", ClipboardHandler.ExecuteBuiltin("$b64e", "a"));
+        Assert.Equal("a\nb".Replace("\n", Environment.NewLine), ClipboardHandler.ExecuteBuiltin("$lines", " a \n\n b"));
+        Assert.Null(ClipboardHandler.ExecuteBuiltin("$nope", "a"));
+    }
+
+    [Fact]
+    public async Task ExecutedIndexEntryRanksFirstAfterwards()
+    {
+        // Schemes the url alias handler refuses, so running them starts nothing.
+        var l = await IndexedAsync([], s =>
+        {
+            s.Aliases.Add(new AliasEntry { Key = "@rank1", Type = "url", Target = "x-none:one" });
+            s.Aliases.Add(new AliasEntry { Key = "@rank2", Type = "url", Target = "x-none:two" });
+        });
+        var before = await l.QueryAsync("rank");
+        Assert.Equal("@rank1", before[0].Title);
+
+        await l.Resolver.ExecuteAsync(before[1], CancellationToken.None);
+        Assert.Equal("@rank2", (await l.QueryAsync("rank"))[0].Title);
+    }
+
+    private sealed class Throwing(string? prefix) : IActionHandler
+    {
+        public string? Prefix => prefix;
+        public PluginMetadata Metadata => new("throwing");
+        public Task<IEnumerable<LauncherItem>> GetItemsAsync(string query, CancellationToken ct) => throw new InvalidOperationException();
+        public Task ExecuteAsync(LauncherItem item, CancellationToken ct) => Task.CompletedTask;
+    }
+
+    [Fact]
+    public async Task ResolverRules()
+    {
+        // Longest prefix wins, case-insensitively, and a prefix from the settings is read on each call.
+        var l = await IndexedAsync(["alpha1.exe", "alpha2.exe", "alpha3.exe", "alpha4.exe"],
+            s => { s.ScreenCapture.Prefix = "co"; s.Launcher.MaxResults = 3; });
+        Assert.Equal("#FF0000", (await l.QueryAsync("COLOR red"))[0].Data);
+        Assert.Equal("screen", (await l.QueryAsync("co scr"))[0].Data);
+        Assert.Empty(await l.QueryAsync("  "));
+
+        // MaxResults caps the list, and a throwing handler leaves the others' items.
+        l.Resolver.RegisterHandler(new Throwing(null));
+        l.Resolver.RegisterHandler(new Throwing("alp"));
+        Assert.Empty(await l.QueryAsync("alpha"));
+        Assert.Equal(3, (await l.QueryAsync("lpha")).Count);
+    }
+}
