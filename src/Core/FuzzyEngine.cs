@@ -5,7 +5,7 @@ using PrideVio.Services;
 namespace PrideVio.Core;
 
 /// <summary>
-/// 인덱스(앱, 파일, 별칭)를 이름으로 찾는 퍼지 검색. 한글 초성 검색("ㅅㄷ" → "설정")을 지원합니다.
+/// 인덱스(앱, 파일, 별칭)를 이름으로 찾는 퍼지 검색. 한글 초성 검색("ㅅㅈ" → "설정")을 지원합니다.
 /// </summary>
 public class FuzzyEngine
 {
