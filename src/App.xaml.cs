@@ -125,6 +125,8 @@ public partial class App : WinApplication
         // 8. UI 초기화
         var viewModel = new LauncherViewModel(commandResolver, settings);
         _launcher = new LauncherWindow(viewModel) { OpenSettingsAction = OpenSettings };
+        // 트레이에서 여는 설정·통계·정보 창도 처음부터 테마 브러시를 쓰도록 바로 적용
+        _launcher.ApplyTheme();
 
         // ClipboardHistoryService: 창 핸들 생성 후 초기화 (UI 스레드)
         Dispatcher.BeginInvoke(new Action(() => _clipboardHistory?.Initialize()),
@@ -297,7 +299,7 @@ public partial class App : WinApplication
             },
             onThemeRevert: () =>
             {
-                // 닫기 시 원래 테마로 복구
+                // 닫으면 저장 여부와 상관없이 설정에 저장된 테마로
                 _launcher.ApplyTheme(
                     _settings.Settings.Launcher.Theme ?? "system",
                     _settings.Settings.Launcher.CustomTheme);

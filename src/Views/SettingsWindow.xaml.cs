@@ -9,7 +9,6 @@ namespace PrideVio.Views;
 public partial class SettingsWindow : Window
 {
     private readonly SettingsViewModel _vm;
-    private bool _saved;
 
     public Action<bool>? SuspendHotkeyCallback { get; set; }
 
@@ -28,17 +27,19 @@ public partial class SettingsWindow : Window
         {
             // The hotkey box may still hold focus when the window closes.
             SuspendHotkeyCallback?.Invoke(false);
-            // 저장 없이 닫으면 미리보기 테마를 되돌림
-            if (!_saved) onThemeRevert();
+            // 저장했든 안 했든 닫으면 설정에 저장된 테마를 적용 (미리보기는 되돌림)
+            onThemeRevert();
         };
     }
 
     private void Save_Click(object sender, RoutedEventArgs e)
     {
         _vm.Save();
-        _saved = true;
         Close();
     }
+
+    // IsCancel alone closes only a ShowDialog window; this one is shown modeless, and Esc clicks it.
+    private void Cancel_Click(object sender, RoutedEventArgs e) => Close();
 
     // ── 단축키 입력 상자 ──────────────────────────────────
 
