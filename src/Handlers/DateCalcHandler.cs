@@ -37,9 +37,9 @@ public class DateCalcHandler : IActionHandler
                            $"{now:HH:mm:ss}  ·  {now:yyyy-MM-dd}"));
             items.Add(Item($"유닉스 타임스탬프: {new DateTimeOffset(now).ToUnixTimeSeconds()}",
                            "현재 시각의 Unix epoch"));
-            // Subtracting now (not now.Date) from Dec 31 midnight drops the partial day, so on Dec
-            // 30 at noon this shows 0, and on Dec 31 it is 0 too.
-            items.Add(Item($"올해 {now.DayOfYear}일째 / 남은 일: {(new DateTime(now.Year, 12, 31) - now).Days}일",
+            // Days are counted between midnights, so Dec 30 shows 1 at any time of day, and Dec 31
+            // shows 0.
+            items.Add(Item($"올해 {now.DayOfYear}일째 / 남은 일: {(new DateTime(now.Year, 12, 31) - now.Date).Days}일",
                            $"ISO 주차: {ISOWeek.GetWeekOfYear(now)}주"));
             return Task.FromResult<IEnumerable<LauncherItem>>(items);
         }
@@ -49,19 +49,28 @@ public class DateCalcHandler : IActionHandler
         if (rel.Success)
         {
             int sign = rel.Groups[1].Value == "+" ? 1 : -1;
-            // int.Parse throws OverflowException for digit runs beyond int range, and
-            // AddDays/AddMonths throw when the result leaves year 1 to 9999; neither is caught
-            // here.
-            int n = int.Parse(rel.Groups[2].Value) * sign;
             string unit = rel.Groups[3].Value.ToLowerInvariant();
-            var target = unit switch
+            DateTime target;
+            // int.Parse throws OverflowException for digit runs beyond int range, and
+            // AddDays/AddMonths throw when the result leaves year 1 to 9999; both give an error
+            // item.
+            try
             {
-                "d" => now.AddDays(n),
-                "w" => now.AddDays(n * 7),
-                "m" => now.AddMonths(n),
-                "y" => now.AddYears(n),
-                _ => now
-            };
+                int n = int.Parse(rel.Groups[2].Value) * sign;
+                target = unit switch
+                {
+                    "d" => now.AddDays(n),
+                    "w" => now.AddDays(n * 7.0),
+                    "m" => now.AddMonths(n),
+                    "y" => now.AddYears(n),
+                    _ => now
+                };
+            }
+            catch (Exception ex) when (ex is OverflowException or ArgumentOutOfRangeException)
+            {
+                items.Add(new LauncherItem("계산할 수 없는 날짜입니다", "결과가 0001년 ~ 9999년 범위를 벗어납니다", null, null, null, "\uE7BA"));
+                return Task.FromResult<IEnumerable<LauncherItem>>(items);
+            }
             string dow = target.ToString("dddd", new CultureInfo("ko-KR"));
             // Days are counted between midnights, so the time of day in now never shifts the
             // result; +30d always gives 30.

@@ -58,7 +58,7 @@ public class HelpHandler : IActionHandler
             "/lock  /  /sleep  /  /shutdown  /  /timer 5m  /  /alarm 14:30",                                        "\uE7E8", "#4A4A4A"),
         new("시스템",  "info · *",        "시스템 정보",                "IP · 배터리 · 볼륨 · 가동시간 · CPU · 디스크. `*` 입력으로도 동일하게 사용 가능",
             "info  /  info ip  /  info battery  /  *  /  * ip",                                                    "\uE7F4", "#5B4E7E"),
-        new("알림",                "",                              "잠금 해제 사용시간 알림",    "PC 잠금 해제 시 오늘 누적 사용 시간과 격려 문구·명언 팝업 표시. 설정 → 알림 탭에서 활성화",
+        new("알림",                "(설정)",                        "잠금 해제 사용시간 알림",    "PC 잠금 해제 시 오늘 누적 사용 시간과 격려 문구·명언 팝업 표시. 설정 → 알림 탭에서 활성화",
             "설정 → 알림 탭: 활성화 토글 / 표시 위치(4방향) / 표시 간격(30분~4시간) / 자동 닫힘(5~30초)",            "\uEA8F", "#EA8F00"),
         new("시스템",  "kill",          "프로세스 종료",               "프로세스 이름으로 검색 후 강제 종료",
             "kill chrome  /  kill node  /  kill teams",                                                            "\uEA39", "#CC2222"),

@@ -69,8 +69,9 @@ public class NoteHandler : IActionHandler
             // The tuple case must come before "case string", and "__CLEAR__" before the general
             // string case, or every item would fall through to the clipboard copy.
             case ("__SAVE__", string content):
-                SaveNote(content);
-                NotificationService.Notify("PrideVio", $"메모 저장됨: {(content.Length > 30 ? content[..27] + "…" : content)}");
+                NotificationService.Notify("PrideVio", SaveNote(content)
+                    ? $"메모 저장됨: {(content.Length > 30 ? content[..27] + "…" : content)}"
+                    : "메모 저장 실패");
                 break;
             case "__CLEAR__":
                 ClearNotes();
@@ -84,7 +85,8 @@ public class NoteHandler : IActionHandler
         return Task.CompletedTask;
     }
 
-    private static void SaveNote(string content)
+    /// <summary>Returns false when the note could not be written.</summary>
+    private static bool SaveNote(string content)
     {
         try
         {
@@ -93,8 +95,9 @@ public class NoteHandler : IActionHandler
             // different format would make every note parse as untimed.
             var line = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {content}{Environment.NewLine}";
             File.AppendAllText(NotesFile, line, System.Text.Encoding.UTF8);
+            return true;
         }
-        catch (Exception ex) { LogService.Warn($"메모 저장 실패: {ex.Message}"); }
+        catch (Exception ex) { LogService.Warn($"메모 저장 실패: {ex.Message}"); return false; }
     }
 
     private static List<NoteEntry> ReadNotes()

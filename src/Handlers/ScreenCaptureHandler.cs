@@ -171,40 +171,46 @@ public class ScreenCaptureHandler : IActionHandler
         // the first one.
         const int maxFrames = 14; // 최대 캡처 횟수
 
-        for (int i = 0; i < maxFrames; i++)
+        try
         {
-            ct.ThrowIfCancellationRequested();
-
-            // VK_NEXT(Page Down) 또는 스크롤
-            if (scrollTarget != IntPtr.Zero)
-                SendMessage(scrollTarget, WM_VSCROLL, (IntPtr)SB_PAGEDOWN, IntPtr.Zero);
-            else
-                SendPageDown(hwnd);
-
-            // This waits for the target to repaint after scrolling. The delay never drops below 50
-            // ms, whatever the setting says.
-            await Task.Delay(ScrollDelayMs, ct);
-
-            if (!GetWindowRect(hwnd, out var newRect)) break;
-            // The original width and height are reused so every frame has the same size for
-            // comparison and stitching, even if the window was resized meanwhile.
-            var next = CaptureWindow(hwnd, w, h, newRect);
-
-            // 이전 프레임과 비교 → 더 이상 스크롤되지 않으면 중단
-            if (frames.Count > 0 && AreSimilar(frames[^1], next))
+            for (int i = 0; i < maxFrames; i++)
             {
-                next.Dispose();
-                break;
+                ct.ThrowIfCancellationRequested();
+
+                // VK_NEXT(Page Down) 또는 스크롤
+                if (scrollTarget != IntPtr.Zero)
+                    SendMessage(scrollTarget, WM_VSCROLL, (IntPtr)SB_PAGEDOWN, IntPtr.Zero);
+                else
+                    SendPageDown(hwnd);
+
+                // This waits for the target to repaint after scrolling. The delay never drops below 50
+                // ms, whatever the setting says.
+                await Task.Delay(ScrollDelayMs, ct);
+
+                if (!GetWindowRect(hwnd, out var newRect)) break;
+                // The original width and height are reused so every frame has the same size for
+                // comparison and stitching, even if the window was resized meanwhile.
+                var next = CaptureWindow(hwnd, w, h, newRect);
+
+                // 이전 프레임과 비교 → 더 이상 스크롤되지 않으면 중단
+                if (frames.Count > 0 && AreSimilar(frames[^1], next))
+                {
+                    next.Dispose();
+                    break;
+                }
+                frames.Add(next);
             }
-            frames.Add(next);
+
+            using var stitched = StitchFrames(frames, h);
+            CopyToClipboard(stitched);
+            Services.NotificationService.Notify("스크롤 캡처 완료", $"{stitched.Height}px  ·  클립보드에 복사되었습니다");
         }
-
-        using var stitched = StitchFrames(frames, h);
-        // The source frames are released here, after stitching has drawn them into the result.
-        foreach (var f in frames) f.Dispose();
-
-        CopyToClipboard(stitched);
-        Services.NotificationService.Notify("스크롤 캡처 완료", $"{stitched.Height}px  ·  클립보드에 복사되었습니다");
+        finally
+        {
+            // The source frames are released here, after stitching has drawn them into the
+            // result, and also when the capture is cancelled or fails part way.
+            foreach (var f in frames) f.Dispose();
+        }
     }
 
     // ── 캡처 헬퍼 ────────────────────────────────────────────────────────────
@@ -473,7 +479,8 @@ public class ScreenCaptureHandler : IActionHandler
                 System.Windows.Clipboard.SetImage(src);
             });
         }
-        catch (Exception ex) { Services.LogService.Warn($"클립보드 이미지 복사 실패: {ex.Message}"); }
+        // Rethrown so the caller's "캡처 실패" notice replaces the one that says the image was copied.
+        catch (Exception ex) { Services.LogService.Warn($"클립보드 이미지 복사 실패: {ex.Message}"); throw; }
     }
 
     // ── WinAPI ───────────────────────────────────────────────────────────────

@@ -72,7 +72,8 @@ namespace PrideVio.Handlers
             // ── URL 직접 입력 ────────────────────────────────────────
             if (IsUrl(q))
             {
-                var url = q.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? q : $"https://{q}";
+                var url = q.StartsWith("http://", StringComparison.OrdinalIgnoreCase) ||
+                          q.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? q : $"https://{q}";
                 items.Add(new LauncherItem($"열기: {q}", url, Icon: "\uE774", Data: url));
                 return Task.FromResult(items.AsEnumerable());
             }
