@@ -105,7 +105,7 @@ public class ClipboardHandler : IActionHandler
     private static async Task<string?> RunScriptAsync(string command, string input,
                                                        int timeoutMs, CancellationToken ct)
     {
-        // Linked so the launcher's cancellation and the timeout both stop the read.
+        // Linked so the launcher's cancellation and the timeout both stop the script.
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         cts.CancelAfter(timeoutMs > 0 ? timeoutMs : 5000);
 
@@ -124,13 +124,18 @@ public class ClipboardHandler : IActionHandler
         };
 
         using var proc = Process.Start(psi)!;
-        await proc.StandardInput.WriteAsync(input);
+        // The timeout or the launcher's cancellation kills the script, which also ends a blocked
+        // write or read.
+        using var kill = cts.Token.Register(() => { try { proc.Kill(entireProcessTree: true); } catch { } });
+        // The read starts before the write, so a script that writes while it still reads cannot
+        // fill the output pipe and block both sides.
+        var output = proc.StandardOutput.ReadToEndAsync(cts.Token);
+        await proc.StandardInput.WriteAsync(input.AsMemory(), cts.Token);
         // Closing stdin signals end of input; scripts that read to EOF would otherwise wait
         // forever.
         proc.StandardInput.Close();
 
-        // Cancellation stops only the read; the process itself is not killed here.
-        return await proc.StandardOutput.ReadToEndAsync(cts.Token);
+        return await output;
     }
 
     /// <summary>
@@ -162,7 +167,7 @@ public class ClipboardHandler : IActionHandler
     {
         try
         {
-            var doc = JsonDocument.Parse(input);
+            using var doc = JsonDocument.Parse(input);
             return JsonSerializer.Serialize(doc, new JsonSerializerOptions { WriteIndented = true });
         }
         catch { return input; }

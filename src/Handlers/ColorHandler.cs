@@ -166,7 +166,7 @@ public class ColorHandler : IActionHandler
             byte alpha = (byte)Math.Clamp((int)(a * 255), 0, 255);
             if (r <= 255 && g <= 255 && b <= 255)
             {
-                AddColorItems(items, r, g, b, alpha, $"rgba({r},{g},{b},{a:G3})");
+                AddColorItems(items, r, g, b, alpha, FormattableString.Invariant($"rgba({r},{g},{b},{a:G3})"));
                 return Task.FromResult<IEnumerable<LauncherItem>>(items);
             }
         }
@@ -177,11 +177,11 @@ public class ColorHandler : IActionHandler
         {
             double h = double.Parse(hslM.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
             // The '%' signs are optional, so hsl(20,100,50) equals hsl(20,100%,50%). S and L are
-            // scaled to 0–1.
-            double s = double.Parse(hslM.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture) / 100;
-            double l = double.Parse(hslM.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture) / 100;
+            // scaled to 0–1, and values above 100 are read as 100.
+            double s = Math.Min(double.Parse(hslM.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture) / 100, 1);
+            double l = Math.Min(double.Parse(hslM.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture) / 100, 1);
             var (hr, hg, hb) = HslToRgb(h, s, l);
-            AddColorItems(items, hr, hg, hb, 255, $"hsl({h:G},{s*100:G}%,{l*100:G}%)");
+            AddColorItems(items, hr, hg, hb, 255, FormattableString.Invariant($"hsl({h:G},{s*100:G}%,{l*100:G}%)"));
             return Task.FromResult<IEnumerable<LauncherItem>>(items);
         }
 
@@ -255,17 +255,18 @@ public class ColorHandler : IActionHandler
         // RGB
         var rgb = a == 255
             ? $"rgb({r}, {g}, {b})"
-            : $"rgba({r}, {g}, {b}, {a / 255.0:G3})";
+            : FormattableString.Invariant($"rgba({r}, {g}, {b}, {a / 255.0:G3})");
 
         // HSL
         var (h, s, l) = RgbToHsl(r, g, b);
         // G3 keeps three significant digits, so hues of 100 or more print as whole degrees. For
-        // example, 255,85,0 gives hsl(20, 100%, 50%).
-        var hsl = $"hsl({h:G3}, {s*100:G3}%, {l*100:G3}%)";
+        // example, 255,85,0 gives hsl(20, 100%, 50%). Invariant formatting keeps '.' as the
+        // decimal point whatever the system locale.
+        var hsl = FormattableString.Invariant($"hsl({h:G3}, {s*100:G3}%, {l*100:G3}%)");
 
         // HSV
         var (hv, s2, v) = RgbToHsv(r, g, b);
-        var hsv = $"hsv({hv:G3}, {s2*100:G3}%, {v*100:G3}%)";
+        var hsv = FormattableString.Invariant($"hsv({hv:G3}, {s2*100:G3}%, {v*100:G3}%)");
 
         items.Add(new LauncherItem(
             Title:     "HEX  →  " + hex.ToUpperInvariant(),

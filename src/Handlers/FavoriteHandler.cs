@@ -148,13 +148,13 @@ public class FavoriteHandler : IActionHandler
     private void EnsureLoaded()
     {
         if (_loaded) return;
-        // Set before reading, so a missing or unreadable file leaves an empty list and is never
-        // read again.
-        _loaded = true;
+        // Set only once the file is read or found missing, so an unreadable file is read again on
+        // the next use, and Save never writes over favorites that were not read.
         try
         {
-            if (!File.Exists(FavFile)) return;
-            _cache = JsonSerializer.Deserialize<List<FavEntry>>(File.ReadAllText(FavFile), JsonOpts) ?? new();
+            if (File.Exists(FavFile))
+                _cache = JsonSerializer.Deserialize<List<FavEntry>>(File.ReadAllText(FavFile), JsonOpts) ?? new();
+            _loaded = true;
         }
         catch (System.Exception ex) { Services.LogService.Warn("즐겨찾기 로드 실패: " + ex.Message); }
     }
@@ -178,6 +178,7 @@ public class FavoriteHandler : IActionHandler
 
     private void Save()
     {
+        if (!_loaded) return;
         try
         {
             // The directory under AppData is created on first save; failures are only logged, so

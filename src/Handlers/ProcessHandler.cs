@@ -79,12 +79,17 @@ public class ProcessHandler : IActionHandler
 
         int killed = 0, failed = 0;
         // PIDs were captured when the list was built. A process may have exited or its PID may
-        // have been reused, so each kill is tried separately, and failures are counted and not
-        // rethrown.
+        // have been reused, so each kill is tried separately, a PID that now names another process
+        // is not killed, and failures are counted and not rethrown.
         foreach (int pid in kill.Pids)
         {
             // Only the process itself is ended; child processes keep running.
-            try { Process.GetProcessById(pid).Kill(entireProcessTree: false); killed++; }
+            try
+            {
+                using var proc = Process.GetProcessById(pid);
+                if (!proc.ProcessName.Equals(kill.Name, StringComparison.OrdinalIgnoreCase)) { failed++; continue; }
+                proc.Kill(entireProcessTree: false); killed++;
+            }
             catch { failed++; }
         }
         LogService.Info($"프로세스 종료: {kill.Name} — {killed}개 성공, {failed}개 실패");

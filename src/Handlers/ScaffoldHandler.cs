@@ -167,11 +167,11 @@ public class ScaffoldHandler : IActionHandler
         foreach (var file in Directory.GetFiles(TemplateDir, "*.json"))
         {
             ScaffoldTemplate? t = null;
-            // Unreadable or malformed JSON files are skipped without logging; the deserializer can
-            // still yield a template with null fields when keys are missing.
+            // Unreadable or malformed JSON files are skipped without logging, and so is a template
+            // without a name or paths; a missing description reads as empty.
             try { t = JsonSerializer.Deserialize<ScaffoldTemplate>(File.ReadAllText(file)); }
             catch { }
-            if (t != null) yield return t;
+            if (t is { Name: not null, Paths: not null }) yield return t with { Description = t.Description ?? "" };
         }
     }
 

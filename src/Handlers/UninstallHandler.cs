@@ -87,15 +87,16 @@ namespace PrideVio.Handlers
                 // MSIEXEC 기반이면 /x 대신 /I로 직접 전달하지 않고 그대로 실행
                 if (cmd.StartsWith("msiexec", StringComparison.OrdinalIgnoreCase))
                 {
-                    // Only the "msiexec" prefix is removed and the remaining switches are passed
-                    // unchanged. A quoted "msiexec.exe" path does not start with "msiexec", so it
-                    // goes to the generic branch.
+                    // The "msiexec" or "msiexec.exe" prefix is removed and the remaining switches
+                    // are passed unchanged. A quoted "msiexec.exe" path does not start with
+                    // "msiexec", so it goes to the generic branch.
                     var args = cmd.Substring("msiexec".Length).Trim();
+                    if (args.StartsWith(".exe", StringComparison.OrdinalIgnoreCase)) args = args[4..].Trim();
                     var psi = new ProcessStartInfo("msiexec.exe", args)
                     {
                         UseShellExecute = true
                     };
-                    Process.Start(psi);
+                    Process.Start(psi)?.Dispose();
                 }
                 else
                 {
@@ -111,7 +112,10 @@ namespace PrideVio.Handlers
                     }
                     else
                     {
-                        int space = cmd.IndexOf(' ');
+                        // An unquoted program path with spaces, such as one under Program Files,
+                        // is split after its ".exe" when that names an existing file.
+                        int exeEnd = cmd.IndexOf(".exe", StringComparison.OrdinalIgnoreCase) + 4;
+                        int space = exeEnd > 3 && System.IO.File.Exists(cmd[..exeEnd]) ? cmd.IndexOf(' ', exeEnd) : cmd.IndexOf(' ');
                         if (space > 0)
                         {
                             exe = cmd[..space];
@@ -125,7 +129,7 @@ namespace PrideVio.Handlers
                     }
 
                     var psi = new ProcessStartInfo(exe, fileArgs) { UseShellExecute = true };
-                    Process.Start(psi);
+                    Process.Start(psi)?.Dispose();
                 }
             }
             catch (Exception ex)
@@ -190,16 +194,15 @@ namespace PrideVio.Handlers
                                 if (displayName.StartsWith("KB", StringComparison.OrdinalIgnoreCase) &&
                                     displayName.Length < 12) continue;
 
-                                // The name is marked as seen before the SystemComponent check, so
-                                // a hidden system entry also hides any later entry with the same
-                                // name.
-                                if (!seen.Add(displayName)) continue;  // 중복 제거
-
                                 // SystemComponent = 1 이면 시스템 제거 대상 → 제외
                                 var sys = key.GetValue("SystemComponent");
                                 // The value is only excluded when it is stored as a DWORD equal to
                                 // 1; other value types pass through.
                                 if (sys is int s && s == 1) continue;
+
+                                // The name is marked as seen after the SystemComponent check, so a
+                                // hidden system entry never hides a visible entry with the same name.
+                                if (!seen.Add(displayName)) continue;  // 중복 제거
 
                                 apps.Add(new InstalledApp
                                 {

@@ -9,9 +9,9 @@ namespace PrideVio.Handlers;
 /// </summary>
 internal static class UnitConverter
 {
-    // "100 km in miles", "72°f to c", "10gb in mb"
+    // "100 km in miles", "72°f to c", "10gb in mb", "10 m2 in ft2"
     private static readonly Regex Pattern = new(
-        @"^(-?\d+(?:\.\d+)?)\s*([a-z°/²³µ]+)\s+(?:in|to)\s+([a-z°/²³µ]+)$",
+        @"^(-?\d+(?:\.\d+)?)\s*([a-z°/²³µ][a-z\d°/²³µ]*)\s+(?:in|to)\s+([a-z°/²³µ][a-z\d°/²³µ]*)$",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     // 각 표는 "그 단위 1개가 기준 단위로 몇인가"를 뜻한다 — 예) 길이의 기준은 미터(m), km = 1000.

@@ -1,6 +1,9 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using PrideVio.Handlers;
 using PrideVio.Models;
 using PrideVio.SDK;
@@ -57,6 +60,7 @@ public class LauncherTests
 
         Assert.Equal("7", (await First("= 1+2*3")).Data);
         Assert.Equal("62.1371 miles", (await First("= 100 km in miles")).Title);
+        Assert.Equal("107.639 ft2", (await First("= 10 m2 in ft2")).Title);
         Assert.Equal("계산할 수 없습니다", (await First("= 1/(")).Title);
 
         Assert.Equal("https://www.google.com/search?q=python", (await First("?g python")).Data);
@@ -124,6 +128,15 @@ public class LauncherTests
         var kill = await l.QueryAsync("kill " + self.ProcessName);
         Assert.Contains(kill, i => i.Subtitle.Contains(self.Id.ToString()));
 
+        // A listed PID that another program holds by the time Enter is pressed is left running.
+        if (!OperatingSystem.IsWindows())
+        {
+            using var other = Process.Start("sleep", "30");
+            var data = Activator.CreateInstance(kill[0].Data!.GetType(), self.ProcessName, new List<int> { other.Id });
+            await new ProcessHandler().ExecuteAsync(kill[0] with { Data = data }, default);
+            try { Assert.False(other.WaitForExit(500)); } finally { other.Kill(); }
+        }
+
         using var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -142,6 +155,24 @@ public class LauncherTests
         Assert.Equal("YQ==", ClipboardHandler.ExecuteBuiltin("$b64e", "a"));
         Assert.Equal("a\nb".Replace("\n", Environment.NewLine), ClipboardHandler.ExecuteBuiltin("$lines", " a \n\n b"));
         Assert.Null(ClipboardHandler.ExecuteBuiltin("$nope", "a"));
+
+        // The paste's INPUT has the size of the Win32 structure, whose union holds the larger mouse member.
+        Assert.Equal(IntPtr.Size == 8 ? 40 : 28, Marshal.SizeOf(typeof(ClipboardHistoryHandler).GetNestedType("INPUT", BindingFlags.NonPublic)!));
+        if (OperatingSystem.IsWindows()) return;
+
+        var transform = typeof(ClipboardHandler).GetMethod("TransformAsync", BindingFlags.NonPublic | BindingFlags.Static)!;
+        Task<string?> Script(string command, string input, int timeout) => (Task<string?>)transform.Invoke(null,
+            [new ClipboardTransformer { Key = "s", Type = "script", Command = command, Timeout = timeout }, input, CancellationToken.None])!;
+
+        // A script that writes while it still reads gets text larger than the pipe buffer through.
+        var big = new string('a', 1 << 20);
+        Assert.Equal(big, await Script("cat", big, 10000).WaitAsync(TimeSpan.FromSeconds(20)));
+
+        // A script past its timeout is killed, so it never reaches its next step.
+        var marker = Path.Combine(TestEnvironment.Root, "script-" + Guid.NewGuid().ToString("N"));
+        Assert.Null(await Script($"sh -c \"sleep 1; touch {marker}\"", "", 100));
+        await Task.Delay(1500);
+        Assert.False(File.Exists(marker));
     }
 
     [Fact]
@@ -158,6 +189,72 @@ public class LauncherTests
 
         await l.Resolver.ExecuteAsync(before[1], CancellationToken.None);
         Assert.Equal("@rank2", (await l.QueryAsync("rank"))[0].Title);
+    }
+
+    [Fact]
+    public async Task ColorFormsUseThePointWhateverTheLocale()
+    {
+        var l = new TestLauncher();
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            var items = await l.QueryAsync("color rgba(10,20,30,0.5)");
+            Assert.Equal(["#7F0A141E", "rgba(10, 20, 30, 0.498)", "hsl(210, 50%, 7.84%)", "hsv(210, 66.7%, 11.8%)"], items.Select(i => i.Data));
+            Assert.StartsWith("rgba(10,20,30,0.5)", items[0].Subtitle);
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
+    }
+
+    [Fact]
+    public async Task ScaffoldListsUserTemplatesWithMissingKeys()
+    {
+        var dir = Dir("config", "PrideVio", "templates");
+        File.WriteAllText(Path.Combine(dir, "mini.json"), """{"name":"mini","paths":["src/"]}""");
+        File.WriteAllText(Path.Combine(dir, "nopaths.json"), """{"name":"nopaths"}""");
+        var l = new TestLauncher();
+
+        Assert.Contains(await l.QueryAsync("scaffold"), i => i.Title.StartsWith("[mini]"));
+        Assert.Equal("[mini]  ", Assert.Single(await l.QueryAsync("scaffold min")).Title);
+        Assert.DoesNotContain(await l.QueryAsync("scaffold"), i => i.Title.Contains("nopaths"));
+    }
+
+    [Fact]
+    public async Task FavoritesUnreadableAtFirstAreReadLater()
+    {
+        var file = Path.Combine(TestEnvironment.AppData, "favorites.json");
+        File.WriteAllText(file, """[{"name":"보고서","path":"/tmp/r.xlsx"}]""");
+        var l = new TestLauncher();
+
+        using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.Equal("즐겨찾기가 없습니다", Assert.Single(await l.QueryAsync("fav")).Title);
+        Assert.Equal("보고서", Assert.Single(await l.QueryAsync("fav")).Title);
+        File.Delete(file);
+    }
+
+    [Fact]
+    public async Task UninstallRunsMsiexecAndUnquotedPathsWithSpaces()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        // Stand-in programs record the arguments they are given.
+        var bin = Dir("uninstall-" + Guid.NewGuid().ToString("N"), "Program Files");
+        var log = Path.Combine(bin, "args.txt");
+        foreach (var name in new[] { "msiexec.exe", "app uninst.exe" })
+        {
+            File.WriteAllText(Path.Combine(bin, name), $"#!/bin/sh\necho \"$*\" >> \"{log}\"\n");
+            File.SetUnixFileMode(Path.Combine(bin, name), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        }
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try
+        {
+            var handler = new UninstallHandler();
+            await handler.ExecuteAsync(new LauncherItem("a", "", Data: new InstalledApp { Name = "a", UninstallString = "MsiExec.exe /X{1234}" }), default);
+            await handler.ExecuteAsync(new LauncherItem("b", "", Data: new InstalledApp { Name = "b", UninstallString = Path.Combine(bin, "app uninst.exe") + " /S" }), default);
+            for (int i = 0; i < 50 && (!File.Exists(log) || File.ReadAllLines(log).Length < 2); i++) await Task.Delay(100);
+            Assert.Equal(["/S", "/X{1234}"], File.ReadAllLines(log).Order());
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
     }
 
     private sealed class Throwing(string? prefix) : IActionHandler
