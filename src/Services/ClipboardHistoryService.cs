@@ -27,6 +27,7 @@ public class ClipboardHistoryService : IDisposable
 
     private readonly SettingsService _settings;
     private readonly object _lock = new();
+    private readonly SemaphoreSlim _saveLock = new(1, 1);
     private readonly List<ClipboardEntry> _history = new();
     private HwndSource? _msgSource;
     /// <summary>
@@ -121,8 +122,13 @@ public class ClipboardHistoryService : IDisposable
     /// <summary>서비스 핸들 재생성.</summary>
     public void Reinitialize()
     {
-        // Clears state so Initialize does not return early; the old listener is not removed here.
+        // Removes the old listener and window, then clears state so Initialize does not return early.
         _disposed = false;
+        if (_msgSource is not null)
+        {
+            RemoveClipboardFormatListener(_msgSource.Handle);
+            _msgSource.Dispose();
+        }
         _msgSource = null;
         Initialize();
         LogService.Info("클립보드 히스토리 서비스 재초기화 완료");
@@ -168,6 +174,9 @@ public class ClipboardHistoryService : IDisposable
             var maxItems = _settings.Settings.ClipboardHistory.MaxItems;
             lock (_lock)
             {
+                // A filled list is already newer than the file (and holds the images), so a reload
+                // keeps it instead of appending the saved entries again.
+                if (_history.Count > 0) return;
                 // Entries past MaxItems are dropped on load, so lowering the limit shrinks the
                 // restored history.
                 foreach (var e in entries.Take(maxItems))
@@ -205,6 +214,9 @@ public class ClipboardHistoryService : IDisposable
 
     private async Task SaveHistoryAsync()
     {
+        // Saves run one at a time and each takes its snapshot once it may write, so the newest
+        // history lands last.
+        await _saveLock.WaitAsync().ConfigureAwait(false);
         try
         {
             List<SavedClipEntry> entries;
@@ -226,10 +238,16 @@ public class ClipboardHistoryService : IDisposable
         {
             LogService.Warn("클립보드 히스토리 저장 실패: " + ex.Message);
         }
+        finally
+        {
+            _saveLock.Release();
+        }
     }
 
     private void SaveHistorySync()
     {
+        // Waits for an async save still writing the file.
+        _saveLock.Wait();
         try
         {
             List<SavedClipEntry> entries;
@@ -246,7 +264,14 @@ public class ClipboardHistoryService : IDisposable
             Directory.CreateDirectory(Path.GetDirectoryName(HistoryPath)!);
             File.WriteAllBytes(HistoryPath, encrypted);
         }
-        catch { }
+        catch (Exception ex)
+        {
+            LogService.Warn("클립보드 히스토리 저장 실패: " + ex.Message);
+        }
+        finally
+        {
+            _saveLock.Release();
+        }
     }
 
     // ── 클립보드 캡처 ────────────────────────────────────────

@@ -132,7 +132,10 @@ public class IndexService : IDisposable
     private void OnWatcherRenamed(object sender, RenamedEventArgs e)
     {
         var ext = Path.GetExtension(e.FullPath).ToLowerInvariant();
-        if (!WatchedExtensions.Contains(ext)) return;
+        // The old name counts too, so renaming an indexed file away from a watched extension
+        // still drops its entry.
+        var oldExt = Path.GetExtension(e.OldFullPath).ToLowerInvariant();
+        if (!WatchedExtensions.Contains(ext) && !WatchedExtensions.Contains(oldExt)) return;
         ScheduleRebuild(e.FullPath);
     }
 

@@ -15,6 +15,7 @@ internal static class UsageRankingService
     private static Dictionary<string, int> _counts = new(StringComparer.OrdinalIgnoreCase);
     private static bool _loaded = false;
     private static readonly object _lock = new();
+    private static readonly SemaphoreSlim _saveLock = new(1, 1);
 
     public static void RecordExecution(string key)
     {
@@ -82,6 +83,9 @@ internal static class UsageRankingService
 
     private static async Task SaveAsync()
     {
+        // Saves run one at a time and each copies the counts once it may write, so the newest
+        // snapshot lands last.
+        await _saveLock.WaitAsync();
         try
         {
             Dictionary<string, int> snapshot;
@@ -93,13 +97,15 @@ internal static class UsageRankingService
             }
             Directory.CreateDirectory(Path.GetDirectoryName(_dataFile)!);
             var json = JsonSerializer.Serialize(snapshot, new JsonSerializerOptions { WriteIndented = false });
-            // Overlapping saves can finish in any order, so the file may briefly hold an older
-            // snapshot than memory.
             await File.WriteAllTextAsync(_dataFile, json);
         }
         catch (Exception ex)
         {
             LogService.Warn($"usage.json 저장 실패: {ex.Message}");
+        }
+        finally
+        {
+            _saveLock.Release();
         }
     }
 }

@@ -14,12 +14,13 @@ internal static class UsageStatisticsService
         "PrideVio", "stats");
 
     /// <summary>
-    /// Holds only the day captured at initialization; Date is never advanced afterwards, so records
-    /// keep going to that day's file after midnight.
+    /// Holds the current day; EnsureInitialized starts a new record when the date changes, so
+    /// records after midnight go to the new day's file.
     /// </summary>
     private static DailyUsageStats _today = new();
 
     private static readonly object _lock = new();
+    private static readonly SemaphoreSlim _saveLock = new(1, 1);
     private static bool _initialized;
     private const int RetentionDays = 30;
 
@@ -120,10 +121,10 @@ internal static class UsageStatisticsService
 
     private static void EnsureInitialized()
     {
-        if (_initialized) return;
+        if (_initialized && _today.Date == DateTime.Today.ToString("yyyy-MM-dd")) return;
         lock (_lock)
         {
-            if (_initialized) return;
+            if (_initialized && _today.Date == DateTime.Today.ToString("yyyy-MM-dd")) return;
             try
             {
                 Directory.CreateDirectory(_statsDir);
@@ -178,6 +179,9 @@ internal static class UsageStatisticsService
 
     private static async Task SaveTodayAsync()
     {
+        // Saves run one at a time and each takes its snapshot once it may write, so the newest
+        // counts land last.
+        await _saveLock.WaitAsync();
         try
         {
             DailyUsageStats snapshot;
@@ -194,6 +198,10 @@ internal static class UsageStatisticsService
         catch (Exception ex)
         {
             LogService.Warn($"통계 저장 실패: {ex.Message}");
+        }
+        finally
+        {
+            _saveLock.Release();
         }
     }
 
