@@ -24,21 +24,22 @@ public partial class RegionSelectWindow : Window
         InitializeComponent();
 
         _screenBounds = screenBounds;
-        // Window coordinates are taken from screenBounds as is, while the capture is converted
-        // back to pixels on Enter by the DPI scale.
-        Left   = screenBounds.X;
-        Top    = screenBounds.Y;
-        Width  = screenBounds.Width;
-        Height = screenBounds.Height;
+        // screenBounds is in pixels and the window in device-independent units, so the bounds are
+        // divided by the DPI scale here; Enter converts the selection back to pixels.
+        var dpi = VisualTreeHelper.GetDpi(this);
+        Left   = screenBounds.X      / dpi.DpiScaleX;
+        Top    = screenBounds.Y      / dpi.DpiScaleY;
+        Width  = screenBounds.Width  / dpi.DpiScaleX;
+        Height = screenBounds.Height / dpi.DpiScaleY;
 
         // 전체화면 스크린샷을 배경으로 사용 (화면 고정 효과)
         RootCanvas.Background = CreateFrozenBrush(fullScreenshot);
 
         // At first the whole screen is dimmed by OverlayTop alone; the other overlays start empty
         // until a drag begins.
-        OverlayTop.Width    = screenBounds.Width;
-        OverlayTop.Height   = screenBounds.Height;
-        OverlayBottom.Width = screenBounds.Width;
+        OverlayTop.Width    = Width;
+        OverlayTop.Height   = Height;
+        OverlayBottom.Width = Width;
         OverlayLeft.Width   = 0;
         OverlayRight.Width  = 0;
 
@@ -155,12 +156,12 @@ public partial class RegionSelectWindow : Window
                     if (finalRect.Width >= 4 && finalRect.Height >= 4)
                     {
                         var dpi = VisualTreeHelper.GetDpi(this);
-                        // Converted from device-independent units to physical pixels and offset by
-                        // the screen origin; e.g. at 150% scale a 200-unit width at X 100 becomes
-                        // 300 pixels at X 150 plus the screen X.
+                        // Converted from device-independent units to pixels of the screenshot,
+                        // whose origin is the window's; e.g. at 150% scale a 200-unit width at
+                        // X 100 becomes 300 pixels at X 150.
                         SelectedRect = new DrawingRect(
-                            (int)(finalRect.X      * dpi.DpiScaleX) + _screenBounds.X,
-                            (int)(finalRect.Y      * dpi.DpiScaleY) + _screenBounds.Y,
+                            (int)(finalRect.X      * dpi.DpiScaleX),
+                            (int)(finalRect.Y      * dpi.DpiScaleY),
                             (int)(finalRect.Width  * dpi.DpiScaleX),
                             (int)(finalRect.Height * dpi.DpiScaleY));
                     }
