@@ -221,10 +221,11 @@ public partial class RegionSelectWindow : Window
     }
 
     /// <summary>
-    /// Normalises the two corners so a drag in any direction gives a non-negative width and height.
+    /// Normalises the two corners so a drag in any direction gives a non-negative width and height,
+    /// and clips the rectangle to the window, so a drag or nudge past an edge stops at that edge.
     /// </summary>
-    private static Rect MakeRect(Point a, Point b)
-        => new Rect(
+    private Rect MakeRect(Point a, Point b)
+        => Rect.Intersect(new Rect(
             Math.Min(a.X, b.X), Math.Min(a.Y, b.Y),
-            Math.Abs(b.X - a.X), Math.Abs(b.Y - a.Y));
+            Math.Abs(b.X - a.X), Math.Abs(b.Y - a.Y)), new Rect(0, 0, Width, Height));
 }
