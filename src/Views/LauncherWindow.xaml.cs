@@ -93,12 +93,16 @@ namespace PrideVio.Views
             // A null key falls back to "system", and matching is case-insensitive because the
             // setting is lowered here and the switch below compares lowercase names.
             string key = (themeKey ?? "system").ToLowerInvariant();
-            // The "custom" setting with null colors falls through to GetEffectiveThemeName, where
-            // it lands on the system light or dark theme.
+            // The "custom" setting with null colors, or with a malformed color, falls through to
+            // GetEffectiveThemeName, where it lands on the system light or dark theme.
             if (key == "custom" && customColors != null)
             {
-                merged.Add(BuildCustomDictionary(customColors));
-                return;
+                try
+                {
+                    merged.Add(BuildCustomDictionary(customColors));
+                    return;
+                }
+                catch (Exception ex) { Services.LogService.Warn($"사용자 지정 테마 색상 오류: {ex.Message}"); }
             }
 
             string name = GetEffectiveThemeName(key);
@@ -129,7 +133,7 @@ namespace PrideVio.Views
         private static ResourceDictionary BuildCustomDictionary(CustomThemeColors c)
         {
             // ConvertFromString throws on a malformed color string, so one bad entry aborts the
-            // whole custom theme after the previous dictionary has already been removed.
+            // whole custom theme and ApplyTheme falls back to the system theme.
             SolidColorBrush Brush(string hex)
                 => new((Color)ColorConverter.ConvertFromString(hex));
 
