@@ -66,8 +66,8 @@ internal static class CurrencyConverter
                 return new[] { new LauncherItem($"지원하지 않는 통화: {to}", "3자리 ISO 4217 코드를 입력하세요", null, null, null, "\uEA39") };
 
             var result = amount * rate;
-            var fromName = _names.TryGetValue(from, out var from2) ? from2 : from;
-            var toName = _names.TryGetValue(to, out var to2) ? to2 : to;
+            var fromName = _names.TryGetValue(from, out var fromKorean) ? fromKorean : from;
+            var toName = _names.TryGetValue(to, out var toKorean) ? toKorean : to;
             // These currencies are shown with no decimals; others get two, e.g. 100 USD at 1350.5
             // → "135,050" KRW.
             var resultStr = to is "KRW" or "JPY" or "IDR" or "VND"

@@ -106,16 +106,16 @@ public class DateCalcHandler : IActionHandler
         }
 
         // 날짜 → D-day 계산 (오늘 기준 며칠 남았나)
-        if (DateTime.TryParseExact(q, DateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out var target2))
+        if (DateTime.TryParseExact(q, DateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsedDate))
         {
-            string dow = target2.ToString("dddd", new CultureInfo("ko-KR"));
-            int diff = (target2.Date - now.Date).Days;
+            string dow = parsedDate.ToString("dddd", new CultureInfo("ko-KR"));
+            int diff = (parsedDate.Date - now.Date).Days;
             string diffText = diff > 0
                 ? $"D-{diff} (앞으로 {diff}일)"
                 : diff == 0
                     ? "오늘"
                     : $"D+{Math.Abs(diff)} ({Math.Abs(diff)}일 지남)";
-            items.Add(Item($"{target2:yyyy-MM-dd} ({dow})", diffText));
+            items.Add(Item($"{parsedDate:yyyy-MM-dd} ({dow})", diffText));
             return Task.FromResult<IEnumerable<LauncherItem>>(items);
         }
 

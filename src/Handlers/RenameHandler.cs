@@ -59,7 +59,7 @@ public class RenameHandler : IActionHandler
         // 템플릿 없으면 목록만 표시
         if (string.IsNullOrWhiteSpace(template))
         {
-            var list = files.Take(10).Select((f, i) => new LauncherItem(
+            var list = files.Take(10).Select(f => new LauncherItem(
                 Path.GetFileName(f),
                 dir,
                 IconGlyph: "\uE8A5"

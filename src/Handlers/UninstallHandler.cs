@@ -183,12 +183,12 @@ namespace PrideVio.Handlers
                                 if (key is null) continue;
 
                                 var displayName = key.GetValue("DisplayName") as string;
-                                var uninstResult = key.GetValue("UninstallString") as string;
+                                var uninstallString = key.GetValue("UninstallString") as string;
 
                                 // Entries without a display name or an uninstall command cannot be
                                 // shown or run, so they are skipped.
                                 if (string.IsNullOrWhiteSpace(displayName)) continue;
-                                if (string.IsNullOrWhiteSpace(uninstResult)) continue;
+                                if (string.IsNullOrWhiteSpace(uninstallString)) continue;
 
                                 // KB 업데이트(시스템 패치) 는 제외
                                 if (displayName.StartsWith("KB", StringComparison.OrdinalIgnoreCase) &&
@@ -207,7 +207,7 @@ namespace PrideVio.Handlers
                                 apps.Add(new InstalledApp
                                 {
                                     Name = displayName,
-                                    UninstallString = uninstResult,
+                                    UninstallString = uninstallString,
                                     Publisher = key.GetValue("Publisher") as string,
                                     Version = key.GetValue("DisplayVersion") as string,
                                     InstallDate = FormatDate(key.GetValue("InstallDate") as string)

@@ -239,7 +239,7 @@ public class SettingsViewModel : INotifyPropertyChanged
         _language              = s.Launcher.Language;
         // The backing field is set directly here instead of through SelectedThemeKey, so the card
         // highlight has to be synced by hand.
-        foreach (var kv in ThemeCards) kv.IsSelected = kv.Key == _selectedThemeKey;
+        foreach (var card in ThemeCards) card.IsSelected = card.Key == _selectedThemeKey;
         _reminderEnabled         = s.Reminder.Enabled;
         _reminderCorner          = s.Reminder.Corner;
         _reminderIntervalMinutes = s.Reminder.IntervalMinutes;

@@ -91,8 +91,8 @@ namespace PrideVio.Views
             // Before the HWND exists there is nothing to change; the call repeats on Loaded.
             if (hwnd == nint.Zero) return;
             // Existing extended styles are read and OR-ed so WPF's own flags survive.
-            long ex = (long)GetWindowLongPtr(hwnd, GWL_EXSTYLE);
-            SetWindowLongPtr(hwnd, GWL_EXSTYLE, (nint)(ex | WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW));
+            long exStyle = GetWindowLongPtr(hwnd, GWL_EXSTYLE);
+            SetWindowLongPtr(hwnd, GWL_EXSTYLE, (nint)(exStyle | WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW));
         }
 
         private void PositionWindow(string corner)
