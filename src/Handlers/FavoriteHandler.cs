@@ -138,7 +138,7 @@ public class FavoriteHandler : IActionHandler
             else
             {
                 // 경로가 네트워크/드라이브 없음 → 클립보드에 복사
-                try { ((System.Windows.Threading.DispatcherObject)System.Windows.Application.Current)?.Dispatcher.Invoke(() => System.Windows.Clipboard.SetText(path)); }
+                try { System.Windows.Application.Current?.Dispatcher.Invoke(() => System.Windows.Clipboard.SetText(path)); }
                 catch { }
             }
         }

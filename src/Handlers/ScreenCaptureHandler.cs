@@ -45,7 +45,7 @@ public class ScreenCaptureHandler : IActionHandler
         var saveHint = "클립보드에 복사";
 
         var filtered = string.IsNullOrWhiteSpace(q)
-            ? (IEnumerable<(string Mode, string Title, string Desc)>)_options
+            ? _options
             : _options.Where(o => o.Mode.StartsWith(q) || o.Title.Contains(q));
 
         var results = filtered.Select(o => new LauncherItem(
@@ -348,10 +348,9 @@ public class ScreenCaptureHandler : IActionHandler
         using var g = Graphics.FromImage(result);
         for (int i = 0; i < frames.Count; i++)
         {
-            int srcY = yOffsets[i];
             // Every frame is drawn at full window height, so later frames paint over the
             // overlapping rows of earlier ones and the last frame defines the bottom.
-            g.DrawImage(frames[i], 0, srcY, w, windowHeight);
+            g.DrawImage(frames[i], 0, yOffsets[i], w, windowHeight);
         }
         return result;
     }
@@ -363,23 +362,23 @@ public class ScreenCaptureHandler : IActionHandler
         int h     = prev.Height;
         // Only overlaps up to half the frame height are tried, and the lower frame is locked only
         // for that many rows.
-        int maxSc = h / 2; // 최대 절반까지만 탐색
+        int maxOverlap = h / 2; // 최대 절반까지만 탐색
         if (h < 8 || w < 8) return 0;
 
         var dataP = prev.LockBits(new System.Drawing.Rectangle(0, 0, prev.Width, prev.Height),
                                   ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
-        var dataN = next.LockBits(new System.Drawing.Rectangle(0, 0, next.Width, Math.Min(next.Height, maxSc)),
+        var dataN = next.LockBits(new System.Drawing.Rectangle(0, 0, next.Width, Math.Min(next.Height, maxOverlap)),
                                   ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
         try
         {
             int stride = dataP.Stride;
             int best   = 0;
 
-            // 큰 겹침부터 시도 (maxSc→4씩 줄임)
-            for (int sc = maxSc; sc > 4; sc -= 4)
+            // 큰 겹침부터 시도 (maxOverlap→4씩 줄임)
+            for (int overlap = maxOverlap; overlap > 4; overlap -= 4)
             {
                 int matched = 0, total = 0;
-                int pRow = h - sc;
+                int pRow = h - overlap;
                 if (pRow < 0) continue;
 
                 byte* pp = (byte*)dataP.Scan0;
@@ -405,7 +404,7 @@ public class ScreenCaptureHandler : IActionHandler
 
                 if (total > 0 && (double)matched / total > 0.85)
                 {
-                    best = sc;
+                    best = overlap;
                     break;
                 }
             }

@@ -25,8 +25,7 @@ public class SnippetRowModel : System.ComponentModel.INotifyPropertyChanged
         {
             // Content longer than 50 characters keeps its first 47 plus an ellipsis, so a preview
             // is at most 48 characters; newlines become spaces so the row stays on one line.
-            var clean = Content.Length > 50 ? Content[..47].Replace("\n", " ") + "…" : Content.Replace("\n", " ");
-            return clean;
+            return Content.Length > 50 ? Content[..47].Replace("\n", " ") + "…" : Content.Replace("\n", " ");
         }
     }
 
