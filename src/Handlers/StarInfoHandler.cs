@@ -6,7 +6,7 @@ using PrideVio.SDK;
 namespace PrideVio.Handlers
 {
     /// <summary>
-    /// * 전용 시스템 정보 핸들러 — InfoHandler와 동일한 결과를 반환합니다.
+    /// * 전용 시스템 정보 핸들러 — SystemInfoHandler와 동일한 결과를 반환합니다.
     /// </summary>
     public class StarInfoHandler : IActionHandler
     {

@@ -54,19 +54,19 @@ public class SymbolToBackgroundConverter : IValueConverter
         { "\uE774", Brush("#0078D4") },  // Globe        → 파랑
         { "\uE8B7", Brush("#107C10") },  // Folder       → 초록
         { "\uE756", Brush("#1B1B1B") },  // CommandPrompt → 검정
-        { "\uE77F", Brush("#8764B8") },  // Remote       → 보라
-        { "\uE8A1", Brush("#C50F1F") },  // MapPin2      → 빨강
-        { "\uE82D", Brush("#0099BC") },  // Switch       → 청록
-        { "\uECCA", Brush("#C239B3") },  // KeyboardClassic → 분홍
-        { "\uECAA", Brush("#4B5EFC") },  // FullCircleMask  → 앱 기본 색
+        { "\uE77F", Brush("#8764B8") },  // Paste        → 보라
+        { "\uE8A1", Brush("#C50F1F") },  // PreviewLink  → 빨강
+        { "\uE82D", Brush("#0099BC") },  // Dictionary   → 청록
+        { "\uECCA", Brush("#C239B3") },  // RadioBtnOff  → 분홍
+        { "\uECAA", Brush("#4B5EFC") },  // AppIconDefault → 앱 기본 색
         { "\uE8A5", Brush("#605E5C") },  // Document     → 회색
         { "\uE74E", Brush("#107C10") },  // Save         → 초록
         { "\uE74D", Brush("#C50F1F") },  // Delete       → 빨강
-        { "\uE8AC", Brush("#CA5010") },  // List         → 주황
+        { "\uE8AC", Brush("#CA5010") },  // Rename       → 주황
         { "\uE72C", Brush("#0078D4") },  // Refresh      → 파랑
         { "\uE946", Brush("#4B5EFC") },  // Info         → 앱 기본 색
         { "\uE7BA", Brush("#CA5010") },  // Warning      → 주황
-        { "\uEA39", Brush("#C50F1F") },  // Error        → 빨강
+        { "\uEA39", Brush("#C50F1F") },  // ErrorBadge   → 빨강
     };
 
     private static readonly SolidColorBrush DefaultBrush = Brush("#4B5EFC");
