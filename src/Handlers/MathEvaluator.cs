@@ -14,8 +14,7 @@ internal static class MathEvaluator
         // Spaces are stripped and input lowercased before parsing, so "2 x" becomes "2x" and names
         // like "PI" or "Sqrt" match; full-width comma and ×/÷ are normalised to the ASCII
         // operators the parser knows.
-        var p = new Evaluator(expr.Replace(" ", "").Replace("×", "*").Replace("÷", "/").Replace("，", ",").ToLowerInvariant());
-        return p.Parse();
+        return new Evaluator(expr.Replace(" ", "").Replace("×", "*").Replace("÷", "/").Replace("，", ",").ToLowerInvariant()).Parse();
     }
 
     private class Evaluator

@@ -73,7 +73,7 @@ public class ScreenCaptureHandler : IActionHandler
         await CaptureDirectAsync(mode, ct);
     }
 
-    /// <summary>ScreenCaptureWindow 버튼 등 외부에서 직접 호출</summary>
+    /// <summary>글로벌 캡처 단축키(App) 등 외부에서 직접 호출</summary>
     public async Task CaptureDirectAsync(string mode, CancellationToken ct = default)
     {
         try
