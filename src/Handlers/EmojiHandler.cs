@@ -24,7 +24,7 @@ namespace PrideVio.Handlers
         /// emoji, a display name and a space-separated keyword string. Matching is substring-based
         /// on the whole keyword string, so one entry can match a fragment that spans two words.
         /// </summary>
-        private static readonly (string e, string name, string keywords)[] _emojis =
+        private static readonly (string symbol, string name, string keywords)[] _emojis =
         [
             // 얼굴
             ("😀","크게 웃는 얼굴","smile happy grin 웃음 행복"),
@@ -504,7 +504,7 @@ namespace PrideVio.Handlers
         {
             // Both branches give back the table tuples unchanged, so the projection below is
             // shared by the default view and the search view.
-            IEnumerable<(string e, string name, string keywords)> filtered;
+            IEnumerable<(string symbol, string name, string keywords)> filtered;
 
             // A null, empty or whitespace-only query counts as no search. This shows a default set
             // and never the "no results" row, because the check further down uses the same test.
@@ -530,7 +530,7 @@ namespace PrideVio.Handlers
                 filtered = _emojis
                     .Where(x => x.name.Contains(q, StringComparison.OrdinalIgnoreCase) ||
                                 x.keywords.Contains(q, StringComparison.OrdinalIgnoreCase) ||
-                                x.e.Contains(q))
+                                x.symbol.Contains(q))
                     .Take(20);
             }
 
@@ -539,9 +539,9 @@ namespace PrideVio.Handlers
             // Title puts two spaces between the emoji and its name. Data holds only the emoji
             // string, and ExecuteAsync reads it back from there.
             var items = filtered.Select(emoji => new LauncherItem(
-                Title: $"{emoji.e}  {emoji.name}",
+                Title: $"{emoji.symbol}  {emoji.name}",
                 Subtitle: $"Enter로 클립보드에 복사",
-                Data: emoji.e,
+                Data: emoji.symbol,
                 IconGlyph: "\uE76E")).ToList();
 
             // The "no results" row is added only when a real query matched nothing. The

@@ -17,7 +17,7 @@ namespace PrideVio.Handlers;
 public class JsonSkillHandler : IActionHandler
 {
     private static readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(10) };
-    private static readonly Regex _field = new(@"\{([^{}]+)\}", RegexOptions.Compiled);
+    private static readonly Regex _fieldPlaceholder = new(@"\{([^{}]+)\}", RegexOptions.Compiled);
 
     private readonly JsonSkillDefinition _def;
     private readonly ConcurrentDictionary<string, (DateTime At, List<LauncherItem> Items)> _cache = new();
@@ -88,7 +88,7 @@ public class JsonSkillHandler : IActionHandler
             Field(e, _def.Response.TitleField),
             _def.Response.SubtitleField is { } subtitle ? Field(e, subtitle) : "",
             Data: _def.Response.ActionUrl is { } url
-                ? _field.Replace(url, m => Uri.EscapeDataString(Field(e, m.Groups[1].Value)))
+                ? _fieldPlaceholder.Replace(url, m => Uri.EscapeDataString(Field(e, m.Groups[1].Value)))
                 : null,
             IconGlyph: "\uE721")).ToList();
     }
