@@ -203,7 +203,7 @@ public class ColorHandler : IActionHandler
             return Task.FromResult<IEnumerable<LauncherItem>>(items);
         }
 
-        // 6) 이름 유사 있으면 일치 나지않으면 안내
+        // 6) 이름 일부가 맞는 색 목록, 없으면 안내
         var searchQ = q.ToLowerInvariant();
         // Offers up to 8 names that contain the query, in dictionary order. Each item's Data is
         // the hex string, so Enter copies that.

@@ -14,7 +14,7 @@ namespace PrideVio.Handlers;
 public class EnvHandler : IActionHandler
 {
     /// <summary>
-    /// Unlike the other prefixes, this one has no trailing space.
+    /// Unlike "kill " and "encode ", this prefix has no trailing space.
     /// </summary>
     public string Prefix => "env";
 

@@ -64,7 +64,7 @@ public class JsonSkillResponse
 public class JsonSkillCache
 {
     /// <summary>
-    /// Ttl defaults to 0 when the cache section omits it. Its unit is not shown here.
+    /// Ttl is in seconds and defaults to 0 when the cache section omits it.
     /// </summary>
     public int Ttl { get; set; }
 }

@@ -7,8 +7,8 @@ namespace PrideVio.Handlers;
 public class ProcessHandler : IActionHandler
 {
     /// <summary>
-    /// The prefix includes a trailing space, so the query passed in seems not to include "kill ". A
-    /// bare "kill" may not route here.
+    /// The prefix includes a trailing space, so the query passed in does not include "kill ", and a
+    /// bare "kill" does not route here.
     /// </summary>
     public string Prefix => "kill ";
     public PluginMetadata Metadata => new("ProcessKiller", "프로세스 종료 — kill 뒤에 프로세스명 입력", "1.0", "AX");

@@ -88,8 +88,8 @@ public class RecentFilesHandler : IActionHandler
         }
         catch (Exception ex) { LogService.Warn($"최근 파일 목록 읽기 실패: {ex.Message}"); }
 
-        // The result is cached even when the scan failed or the folder is missing, so a failing
-        // read is retried only after the TTL.
+        // The result is cached even when the scan failed, so a failing read is retried only after
+        // the TTL. A missing folder returns above without caching and is checked on every call.
         _cache = (DateTime.Now, list);
         return list;
     }

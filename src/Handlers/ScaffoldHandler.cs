@@ -134,7 +134,7 @@ public class ScaffoldHandler : IActionHandler
             {
                 var full = Path.Combine(basePath, relPath.Replace('/', Path.DirectorySeparatorChar));
 
-                // 파일명이 있는 경우 (예: README.md, .gitignore)
+                // 끝이 / 이거나 확장자가 없으면 폴더, 그 외는 파일 (예: README.md, .gitignore)
                 if (relPath.EndsWith('/') || relPath.EndsWith('\\') || !Path.HasExtension(relPath))
                 {
                     Directory.CreateDirectory(full);
