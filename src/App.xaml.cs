@@ -372,7 +372,7 @@ public partial class App : WinApplication
         }
         catch (Exception ex)
         {
-            PrideVio.Services.LogService.Warn("자동 시작 레지스트리 설정 실패: " + ex.Message);
+            LogService.Warn("자동 시작 레지스트리 설정 실패: " + ex.Message);
         }
     }
 

@@ -91,7 +91,7 @@ public class ScreenCaptureHandler : IActionHandler
         catch (Exception ex)
         {
             LogService.Error($"캡처 실패: {ex.Message}");
-            Services.NotificationService.Notify("PrideVio", $"캡처 실패: {ex.Message}");
+            NotificationService.Notify("PrideVio", $"캡처 실패: {ex.Message}");
         }
     }
 
@@ -111,7 +111,7 @@ public class ScreenCaptureHandler : IActionHandler
         g.CopyFromScreen(bounds.X, bounds.Y, 0, 0, bounds.Size, CopyPixelOperation.SourceCopy);
         CopyToClipboard(bmp);
         await Task.Delay(10);
-        Services.NotificationService.Notify("화면 캡처 완료", "클립보드에 복사되었습니다");
+        NotificationService.Notify("화면 캡처 완료", "클립보드에 복사되었습니다");
     }
 
     private async Task CaptureWindowAsync(string timestamp)
@@ -119,7 +119,7 @@ public class ScreenCaptureHandler : IActionHandler
         var hwnd = WindowTracker.PreviousWindow;
         if (hwnd == IntPtr.Zero || !IsWindow(hwnd))
         {
-            Services.NotificationService.Notify("PrideVio", "캡처할 창이 없습니다. 런처 호출 전 창을 확인하세요.");
+            NotificationService.Notify("PrideVio", "캡처할 창이 없습니다. 런처 호출 전 창을 확인하세요.");
             return;
         }
 
@@ -136,7 +136,7 @@ public class ScreenCaptureHandler : IActionHandler
 
         using var bmp = CaptureWindow(hwnd, w, h, rect);
         CopyToClipboard(bmp);
-        Services.NotificationService.Notify("창 캡처 완료", "클립보드에 복사되었습니다");
+        NotificationService.Notify("창 캡처 완료", "클립보드에 복사되었습니다");
     }
 
     private async Task CaptureScrollAsync(string timestamp, CancellationToken ct)
@@ -144,7 +144,7 @@ public class ScreenCaptureHandler : IActionHandler
         var hwnd = WindowTracker.PreviousWindow;
         if (hwnd == IntPtr.Zero || !IsWindow(hwnd))
         {
-            Services.NotificationService.Notify("PrideVio", "캡처할 창이 없습니다.");
+            NotificationService.Notify("PrideVio", "캡처할 창이 없습니다.");
             return;
         }
 
@@ -203,7 +203,7 @@ public class ScreenCaptureHandler : IActionHandler
 
             using var stitched = StitchFrames(frames, h);
             CopyToClipboard(stitched);
-            Services.NotificationService.Notify("스크롤 캡처 완료", $"{stitched.Height}px  ·  클립보드에 복사되었습니다");
+            NotificationService.Notify("스크롤 캡처 완료", $"{stitched.Height}px  ·  클립보드에 복사되었습니다");
         }
         finally
         {
@@ -442,7 +442,7 @@ public class ScreenCaptureHandler : IActionHandler
         // Selections narrower or shorter than 4 pixels are treated as cancelled.
         if (selected == null || selected.Value.Width < 4 || selected.Value.Height < 4)
         {
-            Services.NotificationService.Notify("PrideVio", "영역 선택이 취소되었습니다.");
+            NotificationService.Notify("PrideVio", "영역 선택이 취소되었습니다.");
             return;
         }
 
@@ -453,7 +453,7 @@ public class ScreenCaptureHandler : IActionHandler
                         sel, GraphicsUnit.Pixel);
 
         CopyToClipboard(crop);
-        Services.NotificationService.Notify("영역 캡처 완료", $"{sel.Width}×{sel.Height}  ·  클립보드에 복사되었습니다");
+        NotificationService.Notify("영역 캡처 완료", $"{sel.Width}×{sel.Height}  ·  클립보드에 복사되었습니다");
         await Task.CompletedTask;
     }
 
@@ -479,7 +479,7 @@ public class ScreenCaptureHandler : IActionHandler
             });
         }
         // Rethrown so the caller's "캡처 실패" notice replaces the one that says the image was copied.
-        catch (Exception ex) { Services.LogService.Warn($"클립보드 이미지 복사 실패: {ex.Message}"); throw; }
+        catch (Exception ex) { LogService.Warn($"클립보드 이미지 복사 실패: {ex.Message}"); throw; }
     }
 
     // ── WinAPI ───────────────────────────────────────────────────────────────
