@@ -119,8 +119,8 @@ public class ClipboardHandler : IActionHandler
             RedirectStandardOutput = true,
             UseShellExecute = false,
             CreateNoWindow = true,
-            StandardInputEncoding = System.Text.Encoding.UTF8,
-            StandardOutputEncoding = System.Text.Encoding.UTF8,
+            StandardInputEncoding = Encoding.UTF8,
+            StandardOutputEncoding = Encoding.UTF8,
         };
 
         using var proc = Process.Start(psi)!;
@@ -151,8 +151,8 @@ public class ClipboardHandler : IActionHandler
         "$epoch" => TryParseDate(input),
         "$urle" => Uri.EscapeDataString(input),
         "$urld" => Uri.UnescapeDataString(input),
-        "$b64e" => Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(input)),
-        "$b64d" => System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(input)),
+        "$b64e" => Convert.ToBase64String(Encoding.UTF8.GetBytes(input)),
+        "$b64d" => Encoding.UTF8.GetString(Convert.FromBase64String(input)),
         "$md" => StripMarkdown(input),
         "$trim" => input.Trim(),
         "$lines" => string.Join(Environment.NewLine,

@@ -574,7 +574,7 @@ namespace PrideVio.Handlers
                 // clipboard API needs an STA thread, so this relies on the launcher calling
                 // ExecuteAsync on such a thread. If it does not, the call throws and the empty
                 // catch hides that failure too.
-                try { System.Windows.Clipboard.SetText(emoji); }
+                try { Clipboard.SetText(emoji); }
                 catch { }
             }
             // The copy is synchronous, so a completed task is returned whether or not it

@@ -27,7 +27,7 @@ public class EncodeHandler : IActionHandler
             return Task.FromResult<IEnumerable<LauncherItem>>(HelpItems());
 
         // 역변환: decode base64 ...
-        if (input.StartsWith("decode ", System.StringComparison.OrdinalIgnoreCase))
+        if (input.StartsWith("decode ", StringComparison.OrdinalIgnoreCase))
         {
             // Drops the 7-character "decode " prefix, so "decode base64 SGk=" leaves "base64 SGk="
             // for HandleDecode.
@@ -60,7 +60,7 @@ public class EncodeHandler : IActionHandler
                     Convert.ToBase64String(Encoding.UTF8.GetBytes(input))),
 
                 "url" => SingleResult("URL 인코딩",
-                    System.Uri.EscapeDataString(input)),
+                    Uri.EscapeDataString(input)),
 
                 "hex" => SingleResult("HEX 인코딩",
                     Convert.ToHexString(Encoding.UTF8.GetBytes(input)).ToLowerInvariant()),
@@ -80,7 +80,7 @@ public class EncodeHandler : IActionHandler
                     IconGlyph: "\uE7BA") }
             };
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             // Any exception from an encoder comes back as a single error row instead of failing
             // the query.
@@ -103,7 +103,7 @@ public class EncodeHandler : IActionHandler
             {
                 "base64" or "b64" => SingleResult("Base64 디코딩",
                     Encoding.UTF8.GetString(Convert.FromBase64String(text))),
-                "url" => SingleResult("URL 디코딩", System.Uri.UnescapeDataString(text)),
+                "url" => SingleResult("URL 디코딩", Uri.UnescapeDataString(text)),
                 "hex" => SingleResult("HEX 디코딩",
                     Encoding.UTF8.GetString(Convert.FromHexString(text))),
                 "html" => SingleResult("HTML 엔티티 디코딩", System.Net.WebUtility.HtmlDecode(text)),
@@ -111,7 +111,7 @@ public class EncodeHandler : IActionHandler
                     "디코딩 지원: base64, url, hex, html", IconGlyph: "\uE7BA") }
             };
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             return new[] { new LauncherItem("디코딩 오류", ex.Message, IconGlyph: "\uEA39") };
         }

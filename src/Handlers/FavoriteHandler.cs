@@ -15,7 +15,7 @@ namespace PrideVio.Handlers;
 public class FavoriteHandler : IActionHandler
 {
     private static readonly string FavFile = Path.Combine(
-        System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
         "PrideVio", "favorites.json");
 
     private static readonly JsonSerializerOptions JsonOpts = new()
@@ -38,7 +38,7 @@ public class FavoriteHandler : IActionHandler
         var q = query.Trim();
 
         // "add 이름 경로" / "del 이름"
-        if (q.StartsWith("add ", System.StringComparison.OrdinalIgnoreCase))
+        if (q.StartsWith("add ", StringComparison.OrdinalIgnoreCase))
         {
             var rest = q[4..].Trim();
             var sp = rest.IndexOf(' ');
@@ -60,12 +60,12 @@ public class FavoriteHandler : IActionHandler
                     "예: fav add 보고서 C:\\work\\report.xlsx", IconGlyph: "\uE946") });
         }
 
-        if (q.StartsWith("del ", System.StringComparison.OrdinalIgnoreCase))
+        if (q.StartsWith("del ", StringComparison.OrdinalIgnoreCase))
         {
             var delName = q[4..].Trim();
             // The first entry whose name contains the text is picked, so "rep" can match a
             // different entry than the one meant.
-            var entry = _cache.FirstOrDefault(b => b.Name.Contains(delName, System.StringComparison.OrdinalIgnoreCase));
+            var entry = _cache.FirstOrDefault(b => b.Name.Contains(delName, StringComparison.OrdinalIgnoreCase));
             if (entry is not null)
                 return Task.FromResult<IEnumerable<LauncherItem>>(new[]
                 {
@@ -82,8 +82,8 @@ public class FavoriteHandler : IActionHandler
         // 전체 목록 or 검색
         var filtered = string.IsNullOrWhiteSpace(q)
             ? _cache
-            : _cache.Where(b => b.Name.Contains(q, System.StringComparison.OrdinalIgnoreCase)
-                             || b.Path.Contains(q, System.StringComparison.OrdinalIgnoreCase)).ToList();
+            : _cache.Where(b => b.Name.Contains(q, StringComparison.OrdinalIgnoreCase)
+                             || b.Path.Contains(q, StringComparison.OrdinalIgnoreCase)).ToList();
 
         if (!filtered.Any())
             return Task.FromResult<IEnumerable<LauncherItem>>(new[]
@@ -133,7 +133,7 @@ public class FavoriteHandler : IActionHandler
                     System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path)
                         { UseShellExecute = true });
                 }
-                catch (System.Exception ex) { Services.LogService.Warn("즐겨찾기 열기 실패: " + ex.Message); }
+                catch (Exception ex) { Services.LogService.Warn("즐겨찾기 열기 실패: " + ex.Message); }
             }
             else
             {
@@ -156,7 +156,7 @@ public class FavoriteHandler : IActionHandler
                 _cache = JsonSerializer.Deserialize<List<FavEntry>>(File.ReadAllText(FavFile), JsonOpts) ?? new();
             _loaded = true;
         }
-        catch (System.Exception ex) { Services.LogService.Warn("즐겨찾기 로드 실패: " + ex.Message); }
+        catch (Exception ex) { Services.LogService.Warn("즐겨찾기 로드 실패: " + ex.Message); }
     }
 
     private void AddFav(string name, string path)
@@ -164,7 +164,7 @@ public class FavoriteHandler : IActionHandler
         EnsureLoaded();
         // Names are unique regardless of case: re-adding a name replaces the old entry and moves
         // it to the top.
-        _cache.RemoveAll(b => b.Name.Equals(name, System.StringComparison.OrdinalIgnoreCase));
+        _cache.RemoveAll(b => b.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
         _cache.Insert(0, new FavEntry { Name = name, Path = path });
         Save();
     }
@@ -172,7 +172,7 @@ public class FavoriteHandler : IActionHandler
     private void RemoveFav(string name)
     {
         EnsureLoaded();
-        _cache.RemoveAll(b => b.Name.Equals(name, System.StringComparison.OrdinalIgnoreCase));
+        _cache.RemoveAll(b => b.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
         Save();
     }
 
@@ -186,7 +186,7 @@ public class FavoriteHandler : IActionHandler
             Directory.CreateDirectory(Path.GetDirectoryName(FavFile)!);
             File.WriteAllText(FavFile, JsonSerializer.Serialize(_cache, JsonOpts));
         }
-        catch (System.Exception ex) { Services.LogService.Warn("즐겨찾기 저장 실패: " + ex.Message); }
+        catch (Exception ex) { Services.LogService.Warn("즐겨찾기 저장 실패: " + ex.Message); }
     }
 
     private class FavEntry

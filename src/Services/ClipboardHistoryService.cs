@@ -379,7 +379,7 @@ public class ClipboardHistoryService : IDisposable
         if (src.PixelWidth <= maxWidth) return src;
         double scale = (double)maxWidth / src.PixelWidth;
         var transform = new System.Windows.Media.ScaleTransform(scale, scale);
-        return new System.Windows.Media.Imaging.TransformedBitmap(src, transform);
+        return new TransformedBitmap(src, transform);
     }
 
     private class SavedClipEntry

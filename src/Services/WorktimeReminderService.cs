@@ -152,7 +152,7 @@ namespace PrideVio.Services
                 {
                     LogService.Warn($"알림 팝업 표시 실패: {ex.Message}");
                 }
-            }, System.Windows.Threading.DispatcherPriority.Normal);
+            }, DispatcherPriority.Normal);
         }
 
         // ── IDisposable ───────────────────────────────────────────────────

@@ -27,7 +27,7 @@ public class SettingsViewModel : INotifyPropertyChanged
     /// OpacityPercent is derived from opacity, so it is notified as well, e.g. 0.85 shows as 85.
     /// </summary>
     public double Opacity { get => _opacity; set { _opacity = value; OnPropertyChanged(); OnPropertyChanged(nameof(OpacityPercent)); } }
-    public int OpacityPercent => (int)System.Math.Round(_opacity * 100);
+    public int OpacityPercent => (int)Math.Round(_opacity * 100);
 
     private string _selectedThemeKey;
     public string SelectedThemeKey
@@ -103,10 +103,10 @@ public class SettingsViewModel : INotifyPropertyChanged
     /// <summary>
     /// Out-of-range input is clamped instead of rejected, e.g. 45 becomes 30 and -3 becomes 0.
     /// </summary>
-    public int CustomWindowCornerRadius { get => _customWindowCornerRadius; set { _customWindowCornerRadius = System.Math.Clamp(value, 0, 30); OnPropertyChanged(); } }
+    public int CustomWindowCornerRadius { get => _customWindowCornerRadius; set { _customWindowCornerRadius = Math.Clamp(value, 0, 30); OnPropertyChanged(); } }
 
     private int _customItemCornerRadius = 10;
-    public int CustomItemCornerRadius { get => _customItemCornerRadius; set { _customItemCornerRadius = System.Math.Clamp(value, 0, 20); OnPropertyChanged(); } }
+    public int CustomItemCornerRadius { get => _customItemCornerRadius; set { _customItemCornerRadius = Math.Clamp(value, 0, 20); OnPropertyChanged(); } }
 
     public event EventHandler? ThemePreviewRequested;
     public event EventHandler? SaveCompleted;
@@ -435,7 +435,7 @@ public class SettingsViewModel : INotifyPropertyChanged
         s.ScreenCapture.GlobalHotkeyMode = _capGlobalMode;
         // The scroll delay is stored as at least 50 ms, e.g. an entered 20 is saved as 50, while
         // the view model itself keeps showing the entered value.
-        s.ScreenCapture.ScrollDelayMs = System.Math.Max(50, _capScrollDelayMs);
+        s.ScreenCapture.ScrollDelayMs = Math.Max(50, _capScrollDelayMs);
         
         s.ClipboardHistory.Enabled = _clipboardEnabled;
         s.ClipboardHistory.MaxItems = _clipboardMaxItems;

@@ -196,7 +196,7 @@ namespace PrideVio.Views
                 // regardless of where the previous animation ended.
                 var transform = new TranslateTransform(0, -10);
                 root.RenderTransform = transform;
-                root.RenderTransformOrigin = new System.Windows.Point(0.5, 0);
+                root.RenderTransformOrigin = new Point(0.5, 0);
                 transform.BeginAnimation(TranslateTransform.YProperty, slideDown);
             }
         }
