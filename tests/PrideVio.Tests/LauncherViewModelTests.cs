@@ -10,8 +10,8 @@ public class LauncherViewModelTests
 {
     private static async Task<LauncherViewModel> TypedAsync(string text, params string[] files)
     {
-        var l = await LauncherTests.IndexedAsync(files);
-        var vm = new LauncherViewModel(l.Resolver, l.Settings) { InputText = text };
+        var launcher = await LauncherTests.IndexedAsync(files);
+        var vm = new LauncherViewModel(launcher.Resolver, launcher.Settings) { InputText = text };
         for (var i = 0; i < 200 && vm.SelectedItem is null; i++) await Task.Delay(10);
         return vm;
     }
@@ -60,8 +60,8 @@ public class LauncherViewModelTests
     [Fact]
     public void MergeMarksTextClipboardEntries()
     {
-        var l = new TestLauncher();
-        var vm = new LauncherViewModel(l.Resolver, l.Settings);
+        var launcher = new TestLauncher();
+        var vm = new LauncherViewModel(launcher.Resolver, launcher.Settings);
         LauncherItem Entry(string text) => new(text, "", Data: new ClipboardEntry(text, DateTime.Now));
         var a = Entry("a");
         vm.ToggleMergeItem(a);
